@@ -1,0 +1,14 @@
+namespace SharpCircuit.src
+{
+    /// <summary>
+    /// Resistances that stand for an open or a closed path, hydraulic and electric, and the smallest flow.
+    /// </summary>
+    static class hcste
+    {
+        public const double RINF = 1e12;
+        public const double REPSILON = 1e-3;
+        public const double RINF_E = 1e9;
+        public const double REPSILON_E = 1e-3;
+        public const double AEPSILON = 1e-9;
+    }
+}
