@@ -1,0 +1,137 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+
+namespace YEngine.Tests
+{
+    /// <summary>YEngine_E started as a program and driven over its pipe, as the calling program does.</summary>
+    public class ProtocolTests
+    {
+        const uint dc = 0, resistance = 2, wire = 3;
+
+        // 24 V at (0,0) and 0 V at (2,0), 100 ohm from (0,0) to (1,0), a wire from (1,0) to (2,0).
+        static readonly Part[] circuit =
+        {
+            new Part(1, dc, 101, new[] { 0, 0 }, 24),
+            new Part(2, dc, 102, new[] { 2, 0 }, 0),
+            new Part(3, resistance, 103, new[] { 0, 0, 1, 0 }, 100),
+            new Part(4, wire, 104, new[] { 1, 0, 2, 0 }),
+        };
+
+        static void Settle() { Thread.Sleep(300); }
+
+        [Fact]
+        public void StartsListensOnItsPipeAndExitsWhenTheCallerIsGone()
+        {
+            using (var plain = new Engine(withcaller: false))
+            {
+                Assert.Equal(-1, plain.Iterate() == null ? -1 : 0);
+                lock (plain.output) Assert.Contains("YENGINE_E", plain.output[0]);
+            }
+            using var e = new Engine();
+            Assert.Null(e.Iterate());
+            e.caller.Kill();
+            Assert.True(e.engine.WaitForExit(3000));
+        }
+
+        [Fact]
+        public void ConnectiondataBuildsTheCircuitOrAnswersTheMalformedPartsCode()
+        {
+            using var e = new Engine();
+            Assert.Equal(0, e.Build(0, circuit));
+            Assert.Equal(-3, e.Build(0, new Part(1, dc, 101, new[] { 0, 0, 1, 0 }, 24)));
+            Assert.Equal(-7, e.Build(0, new Part(3, resistance, 103, new[] { 0, 0 }, 100)));
+        }
+
+        [Fact]
+        public void IterationAnswersEveryPartsValues()
+        {
+            using var e = new Engine();
+            Assert.Null(e.Iterate());
+            e.Build(0, circuit);
+            Settle();
+            var v = e.Iterate();
+            Assert.Equal(24, v[101][2], 4);
+            Assert.Equal(0.24, v[101][1], 4);
+            Assert.Equal(new[] { 0.24, 24, 0 }, v[103], new Tolerance(1e-3));
+            Assert.Equal(0.24, v[104][0], 4);
+        }
+
+        [Fact]
+        public void ChangevalAndChangerecordstatChangeAPart()
+        {
+            using var e = new Engine();
+            e.Build(0, circuit);
+            e.Send(Engine.changerecordstat, 0u, 101u, 1u, 12.0);
+            Settle();
+            Assert.Equal(0.12, e.Iterate()[103][0], 4);
+            e.Send(Engine.changeval, 0u, 3u, 0u, 0.0);
+            Settle();
+            Assert.InRange(Math.Abs(e.Iterate()[103][0]), 0, 1e-5);
+            e.Send(Engine.changeval, 0u, 3u, 0u, 1.0);
+            e.Send(Engine.changeval, 0u, 1u, 2u, 1.0);
+            Settle();
+            var v = e.Iterate();
+            Assert.Equal(0, v[101][2], 4);
+            Assert.Equal(0, v[103][0], 4);
+        }
+
+        [Fact]
+        public void SimdoastepAdvancesAPausedCircuitByOneStep()
+        {
+            using var e = new Engine();
+            e.Iterate(-1);
+            e.Build(0, circuit);
+            Settle();
+            Assert.Equal(0, e.Iterate(-1)[103][0]);
+            e.Send(Engine.simdoastep, 0u);
+            Settle();
+            Assert.Equal(0.24, e.Iterate(-1)[103][0], 4);
+        }
+
+        [Fact]
+        public void ReasonTwoTakesOverTheKeptPartsState()
+        {
+            using var e = new Engine();
+            e.Build(0, circuit);
+            e.Send(Engine.changerecordstat, 0u, 101u, 1u, 12.0);
+            Settle();
+            Assert.Equal(0, e.Build(2, circuit));
+            Settle();
+            Assert.Equal(0.12, e.Iterate()[103][0], 4);
+        }
+
+        [Fact]
+        public void ClosesimDropsTheCircuitAndReopensThePipe()
+        {
+            using var e = new Engine();
+            e.Build(0, circuit);
+            e.Send(Engine.closesim, 0u);
+            Thread.Sleep(200);
+            e.Connect();
+            Assert.Null(e.Iterate());
+            Assert.Equal(0, e.Build(0, circuit));
+            Settle();
+            Assert.Equal(0.24, e.Iterate()[103][0], 4);
+        }
+
+        [Fact]
+        public void AMsgAnswersThenExits()
+        {
+            using var e = new Engine();
+            e.Send(Engine.AMsg, 0u);
+            Assert.Equal(0, e.Answer(Engine.AMsgAnswer));
+            Assert.True(e.engine.WaitForExit(3000));
+            Assert.Equal(0, e.engine.ExitCode);
+        }
+    }
+
+    class Tolerance : System.Collections.Generic.IEqualityComparer<double>
+    {
+        readonly double d;
+        public Tolerance(double d) { this.d = d; }
+        public bool Equals(double a, double b) { return Math.Abs(a - b) <= d; }
+        public int GetHashCode(double a) { return 0; }
+    }
+}
