@@ -405,6 +405,7 @@ namespace SharpCircuit
                             Y_CON2 ycon3 = new Y_CON2 { lead = (elm12 == null ? null : elm12.leadIn()), objs = new List<int> { index }, res=yelm.res};
                             ycons.Add(yelm.cons[0], ycon3);
                         }
+                        connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, elm12 == null ? null : elm12.leadOut(), onlyconnections);
                     }
                     break;
 

@@ -6,9 +6,9 @@ namespace SharpCircuit.src
     static class hcste
     {
         public const double RINF = 1e12;
-        public const double REPSILON = 1e-3;
-        public const double RINF_E = 1e9;
-        public const double REPSILON_E = 1e-3;
+        public const double REPSILON = 1e-6;
+        public const double RINF_E = 1e7;
+        public const double REPSILON_E = 1e-6;
         public const double AEPSILON = 1e-9;
     }
 }

@@ -37,7 +37,9 @@ namespace YEngine.src.electric
             if (model == 0)
             {
                 r0 = new ein(ref sim); // reset entry
+                sim.Connect(r0.R.leadOut, sim.Create<Ground>().leadIn);
                 clk = new ein(ref sim); // clock entry
+                sim.Connect(clk.R.leadOut, sim.Create<Ground>().leadIn);
                 outA = sim.Create<DCVoltageSource>(); sim.Connect(outA.leadPos, sim.Create<Ground>().leadIn); outA.maxVoltage = 0.0; // output LSB count
                 outB = sim.Create<DCVoltageSource>(); sim.Connect(outB.leadPos, sim.Create<Ground>().leadIn); outB.maxVoltage = 0.0; // output count
                 outC = sim.Create<DCVoltageSource>(); sim.Connect(outC.leadPos, sim.Create<Ground>().leadIn); outC.maxVoltage = 0.0; // output count

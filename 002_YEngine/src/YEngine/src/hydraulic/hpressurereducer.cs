@@ -109,6 +109,7 @@ namespace YEngine.src.hydraulic{
                     R2 = sim.Create<SharpCircuit.Resistor>();
                     var g = sim.Create<Ground>();
                     sim.Connect(R2.leadOut,g.leadIn);
+                    sim.Connect(R.leadOut,reserveh.leadIn);
                     R2.resistance=10000;
                     stat=0;
                     if(zsimsetup.usepidforh==true){
@@ -264,6 +265,7 @@ namespace YEngine.src.hydraulic{
                 case 11:
                 case 12:
                 case 18:
+                case 19:
                 case 20:{//select ak810
                     es = SharpCircuit.Program.ges-lasttime;
                     lasttime=SharpCircuit.Program.ges;
@@ -310,7 +312,7 @@ namespace YEngine.src.hydraulic{
                     if(R.lead_volt[0]>=maxpression)stat=1;else stat=0;
                     break;
                 }
-                // Model 19 and any other unlisted model land here and leave R unchanged.
+                // Any other unlisted model lands here and leaves R unchanged.
                 default:return;// nothing to do
             }
         }
