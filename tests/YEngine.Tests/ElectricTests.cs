@@ -286,5 +286,246 @@ namespace YEngine.Tests
             b.Run(5);
             Assert.Equal(new[] { 0u, 0u, 2u }, new[] { nibble.count, up.count, down.count });
         }
+
+        [Fact]
+        public void CoilsFollowTheirModelsAndALockingCoilBlocksEnergising()
+        {
+            var b = new Bench();
+            var src = b.Source(24);
+            Func<int, double, int, ecoil> coil = (model, delay, locking) => new ecoil(b.sim, locking, model, delay, 0);
+            ecoil plain = coil(0, 0, -1), toggle = coil(8, 0, -1), counter = coil(10, 3, -1), flasher = coil(11, 0.05, -1),
+                onDelay = coil(3, 0.1, -1), offDelay = coil(4, 0.1, -1), onOff = coil(5, 0.1, -1), latch = coil(2, 0, -1),
+                lockingCoil = coil(0, 0, -1), locked = coil(0, 0, 77);
+            var drive = b.sim.Create<SwitchSPST>();
+            drive.setPosition(1);
+            b.sim.Connect(src.leadPos, drive.lead0);
+            var all = new[] { plain, toggle, counter, flasher, onDelay, offDelay, onOff, latch, lockingCoil, locked };
+            foreach (var c in all)
+            {
+                b.Ground(c.LeadOut(0));
+                if (c.R2 != null) b.Ground(c.LeadOut(1));
+                if (c != lockingCoil) b.sim.Connect(drive.lead1, c.leadIn(0));
+            }
+            var second = b.Switch(src.leadPos, counter.leadIn(1));
+            b.sim.Connect(counter.leadIn(1), latch.leadIn(1));
+            var lockSwitch = b.Switch(src.leadPos, lockingCoil.leadIn(0));
+            b.yelms.Add(new Program.Y_ELM());
+            b.yelms.Add(new Program.Y_ELM { elm = lockingCoil, userparam = 77 });
+            foreach (var c in all) b.Part(dt => c.Process(dt, ref b.yelms));
+            Func<string> stats = () => string.Concat(Array.ConvertAll(all, c => c == flasher ? "-" : c.stat.ToString()));
+            // plain toggle counter flasher onDelay offDelay onOff latch locking locked
+            lockSwitch.setPosition(0);
+            b.Run(8);
+            Assert.Equal("000-000010", stats());
+            drive.setPosition(0);
+            b.Run(2);
+            Assert.Equal("110-010110", stats());
+            b.Run(11);
+            Assert.Equal("110-111110", stats());
+            drive.setPosition(1);
+            b.Run(8);
+            Assert.Equal("010-011110", stats());
+            b.Run(15);
+            Assert.Equal("010-000110", stats());
+            lockSwitch.setPosition(1);
+            for (int pulse = 0; pulse < 2; pulse++)
+            {
+                drive.setPosition(0);
+                b.Run(8);
+                Assert.Equal(1, locked.stat);
+                drive.setPosition(1);
+                b.Run(8);
+            }
+            Assert.Equal("011-011100", stats());
+            Assert.Equal(0u, counter.dyncounter);
+            second.setPosition(0);
+            b.Run(8);
+            Assert.Equal(3u, counter.dyncounter);
+            Assert.Equal(0, latch.stat);
+            drive.setPosition(0);
+            int flashes = 0;
+            for (int step = 0; step < 60; step++)
+            {
+                int was = flasher.stat;
+                b.Run();
+                if (flasher.stat != was) flashes++;
+            }
+            Assert.InRange(flashes, 9, 11);
+        }
+
+        [Fact]
+        public void ContactsFollowTheirCoilWithTheirSenseDelaysAndChangeovers()
+        {
+            var b = new Bench();
+            var src = b.Source(24);
+            var coil = new ecoil(b.sim, -1, 0, 0, 0);
+            var drive = b.Switch(src.leadPos, coil.leadIn(0));
+            b.Ground(coil.LeadOut(0));
+            var contacts = new[] { 0, 1, 6, 8, 12, 13 };
+            var loads = new List<Resistor>();
+            var parts = new List<econtact>();
+            foreach (int model in contacts)
+            {
+                var k = new econtact(b.sim, coil, 1, model, 0.1, 0, 0);
+                parts.Add(k);
+                b.sim.Connect(src.leadPos, k.leadIn(0));
+                loads.Add(b.Load(k.LeadOut(0)));
+                if (model >= 12) loads.Add(b.Load(k.LeadOut(1)));
+            }
+            b.Part(dt => coil.Process(dt, ref b.yelms));
+            foreach (var k in parts) b.Part(k.Process);
+            // NO, NC, on-delay, off-delay, crossing (two ways), transfer (two ways)
+            Func<string> closed = () => string.Concat(loads.ConvertAll(l => Volts(l) > 12 ? "1" : "0"));
+            b.Run(2);
+            Assert.Equal("01001000", closed());
+            drive.setPosition(0);
+            b.Run(3);
+            Assert.Equal("10010101", closed());
+            b.Run(10);
+            Assert.Equal("10110101", closed());
+            drive.setPosition(1);
+            b.Run(8);
+            Assert.Equal("01011000", closed());
+            b.Run(10);
+            Assert.Equal("01001000", closed());
+            parts[5].attachedcoil = null;
+            parts[5].stat = 2;
+            b.Run(2);
+            Assert.Equal("01001010", closed());
+        }
+
+        [Fact]
+        public void SensorClosesOnePathByItsState()
+        {
+            var b = new Bench();
+            var src = b.Source(24);
+            var sensor = new esensor(b.sim, 2);
+            b.sim.Connect(src.leadPos, sensor.leadIn(0));
+            var paths = new[] { b.Load(sensor.LeadOut(0)), b.Load(sensor.LeadOut(1)) };
+            b.Part(sensor.Process);
+            b.Run(2);
+            Assert.Equal(new[] { 0, 24.0 }, Array.ConvertAll(paths, Volts), new Tolerance(0.1));
+            sensor.stat = 1;
+            b.Run(2);
+            Assert.Equal(new[] { 24.0, 0 }, Array.ConvertAll(paths, Volts), new Tolerance(0.1));
+        }
+
+        static ACVoltageSource Alternating(Bench b, double volts, double frequency, double phase)
+        {
+            var ac = b.sim.Create<ACVoltageSource>();
+            ac.maxVoltage = volts;
+            ac.frequency = frequency;
+            ac.phaseShift = phase;
+            b.Ground(ac.leadNeg);
+            return ac;
+        }
+
+        /// <summary>The largest absolute voltage of each load over the steps.</summary>
+        static double[] Peaks(Bench b, int steps, double dt, params Resistor[] loads)
+        {
+            var peak = new double[loads.Length];
+            for (int s = 0; s < steps; s++)
+            {
+                b.Run(1, dt);
+                for (int i = 0; i < loads.Length; i++) peak[i] = Math.Max(peak[i], Math.Abs(loads[i].getVoltageDelta()));
+            }
+            return peak;
+        }
+
+        [Fact]
+        public void AlternatingSourceGivesItsSineUntilShorted()
+        {
+            var b = new Bench();
+            var ac = Alternating(b, 24, 50, 90);
+            var load = b.Load(ac.leadPos);
+            b.Run(1, 0.001);
+            Assert.Equal(-24 * Math.Sin(2 * Math.PI * 50 * b.sim.time - 2 * Math.PI * 50 * 0.001 + Math.PI / 2), load.lead_volt[0], 6);
+            Assert.Equal(24, Peaks(b, 20, 0.001, load)[0], 3);
+            ac.shortcircuit = 1;
+            Assert.Equal(0, Peaks(b, 20, 0.001, load)[0], 6);
+        }
+
+        [Fact]
+        public void MiscellaneousPartsSwitchTripTransformRectifyDimAndInvert()
+        {
+            var b = new Bench();
+            var src = b.Source(24);
+            var contacts = new emiscelec(b.sim, 0, 2, 0, 0, 0, 0);
+            var breaker = new emiscelec(b.sim, 9, 1, 0, 0, 0, 0);
+            b.sim.Connect(src.leadPos, contacts.leadIn(1));
+            var contactLoad = b.Load(contacts.LeadOut(1));
+            b.sim.Connect(src.leadPos, breaker.leadIn(0));
+            b.Ground(breaker.LeadOut(0));
+            var rectifier = new emiscelec(b.sim, 3, 0, 0, 0, 0, 0);
+            b.sim.Connect(src.leadPos, rectifier.leadIn(0));
+            b.Ground(rectifier.leadIn(1));
+            var rectified = b.Load(rectifier.LeadOut(1));
+            b.Ground(rectifier.LeadOut(0));
+            var dimmer = new emiscelec(b.sim, 5, 0, 0, 100, 0, 10);
+            b.sim.Connect(src.leadPos, dimmer.getlead(0));
+            var control = b.Source(5);
+            b.sim.Connect(control.leadPos, dimmer.getlead(3));
+            b.Ground(dimmer.getlead(2));
+            var dimmed = b.Load(dimmer.getlead(4));
+            var inverter = new emiscelec(b.sim, 10, 0, 0, 0, 0, 0);
+            b.sim.Connect(src.leadPos, inverter.LeadOut(0));
+            b.Ground(inverter.LeadOut(1));
+            var phaseU = b.Load(inverter.LeadOut(2));
+            var mains = Alternating(b, 230, 50, 0);
+            var transformer = new emiscelec(b.sim, 2, 0, 0, 0, 0, 0) { transfratio = 0.1 };
+            b.sim.Connect(mains.leadPos, transformer.leadIn(0));
+            b.Ground(transformer.leadIn(1));
+            var secondary = b.sim.Create<Resistor>();
+            secondary.resistance = 100;
+            b.sim.Connect(transformer.LeadOut(0), secondary.leadIn);
+            b.sim.Connect(transformer.LeadOut(1), secondary.leadOut);
+            foreach (var m in new[] { contacts, breaker, rectifier, dimmer, inverter, transformer }) b.Part(m.Process);
+            b.Run(2, 0.001);
+            Assert.Equal(24, Volts(contactLoad), 3);
+            b.Run(2, 0.001);
+            Assert.Equal(0, breaker.stat);
+            Assert.Equal(0, breaker.S[0].current, 6);
+            contacts.stat = 0;
+            b.Run(2, 0.001);
+            Assert.Equal(0, Volts(contactLoad), 3);
+            Assert.Equal(24, Volts(rectified), 3);
+            Assert.Equal(12, Volts(dimmed), 3);
+            var peaks = Peaks(b, 200, 0.001, phaseU, secondary);
+            Assert.Equal(380, peaks[0], 0);
+            Assert.InRange(peaks[1], 0.8 * 23, 1.2 * 23);
+        }
+
+        [Fact]
+        public void MotorsReadSpeedAndDirectionFromTheirWindings()
+        {
+            var b = new Bench();
+            var single = new emot(b.sim, 1) { seuilmini = 2, seuil = 44 };
+            var ac = Alternating(b, 24, 50, 0);
+            b.sim.Connect(ac.leadPos, single.leadIn(0));
+            b.Ground(single.LeadOut(0));
+            var still = new emot(b.sim, 1) { seuilmini = 2, seuil = 44 };
+            b.sim.Connect(b.Source(24).leadPos, still.leadIn(0));
+            b.Ground(still.LeadOut(0));
+            var signed = new emot(b.sim, 3) { seuilmini = 2, seuil = 10 };
+            b.sim.Connect(b.Source(-12).leadPos, signed.leadIn(0));
+            b.Ground(signed.LeadOut(0));
+            var forward = new emot(b.sim, 0) { seuilmini = 2, seuil = 10 };
+            var backward = new emot(b.sim, 0) { seuilmini = 2, seuil = 10 };
+            for (int phase = 0; phase < 3; phase++)
+            {
+                var source = Alternating(b, 24, 5, 120 * phase);
+                b.sim.Connect(source.leadPos, forward.leadIn(phase));
+                b.sim.Connect(source.leadPos, backward.leadIn((3 - phase) % 3));
+            }
+            foreach (var m in new[] { single, still, signed, forward, backward }) b.Part(m.Process);
+            b.Run(400, 0.001);
+            Assert.Equal(0.5, single.signedspeed, 2);
+            Assert.Equal(0, still.speed);
+            Assert.Equal(new[] { -1, -1.0 }, new[] { signed.sens, signed.speed });
+            // The phase order sets the direction: swapping two phases reverses it.
+            Assert.Equal(-1, forward.sens * backward.sens);
+            Assert.True(Math.Abs(forward.signedspeed) > 0.5 && forward.signedspeed * forward.angle > 0);
+            Assert.Equal(-forward.signedspeed, backward.signedspeed, 2);
+        }
     }
 }

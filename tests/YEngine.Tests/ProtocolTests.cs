@@ -125,6 +125,31 @@ namespace YEngine.Tests
             Assert.True(e.engine.WaitForExit(3000));
             Assert.Equal(0, e.engine.ExitCode);
         }
+
+        [Fact]
+        public void LampInputValveDriverAndAttachedConnectorWorkThroughTheProgram()
+        {
+            using var e = new Engine();
+            Assert.Equal(0, e.Build(0,
+                new Part(1, dc, 101, new[] { 0, 0 }, 24),
+                new Part(2, dc, 102, new[] { 5, 0 }, 0),
+                new Part(3, 12, 103, new[] { 0, 0, 5, 0 }, 1, 0),
+                new Part(4, 10, 104, new[] { 0, 0 }),
+                new Part(5, 9, 105, new[] { 0, 0, 5, 0 }, 1),
+                new Part(6, 16, 106, new[] { 0, 0 }, 5, 7),
+                new Part(7, resistance, 107, new[] { 0, 0, 1, 0 }, 1e7),
+                new Part(8, 10, 108, new[] { 1, 0 })));
+            Settle();
+            var v = e.Iterate();
+            Assert.Equal(0.0024, v[103][1], 6);
+            Assert.Equal(24, v[103][4], 4);
+            Assert.Equal(1, v[104][2]);
+            Assert.Equal(1, v[105][4]);
+            Assert.Equal(0, v[108][2]);
+            e.Send(Engine.changeval, 0u, 6u, 1u, 1.0);
+            Settle();
+            Assert.Equal(1, e.Iterate()[108][2]);
+        }
     }
 
     class Tolerance : System.Collections.Generic.IEqualityComparer<double>

@@ -597,10 +597,10 @@ namespace YEngine.src.electric {
                             {
                                 speed = (speed1 - seuilmini) / seuil;
                                 if (speed > 1) { speed = 1; }
-                                // Direction comes from the sector index moving up or down. If the
-                                // sector did not change, the previous direction is kept.
-                                if (posrotor > lastposrotor) { sens = 1; }
-                                if (posrotor < lastposrotor) { sens = -1; }
+                                // Direction comes from the sector index moving up or down around the
+                                // six sectors. If the sector did not change, the previous direction is kept.
+                                if (posrotor == (lastposrotor + 1) % 6) { sens = 1; }
+                                if (posrotor == (lastposrotor + 5) % 6) { sens = -1; }
                             }
                             else { speed = 0; sens = 0; }
                             // Updated only while rotating, so the next comparison uses the last
@@ -696,8 +696,8 @@ namespace YEngine.src.electric {
                             {
                                 speed = (speed1 - seuilmini) / seuil;
                                 if (speed > 1) { speed = 1; }
-                                if (posrotor > lastposrotor) { sens = 1; }
-                                if (posrotor < lastposrotor) { sens = -1; }
+                                if (posrotor == (lastposrotor + 1) % 6) { sens = 1; }
+                                if (posrotor == (lastposrotor + 5) % 6) { sens = -1; }
                             }
                             else { speed = 0; sens = 0; }
 
