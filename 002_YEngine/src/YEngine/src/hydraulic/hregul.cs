@@ -405,7 +405,7 @@ namespace YEngine.src.hydraulic
                     // 0.01.
                     if (R.current >= setupval) {
                         stat = 1;
-
+                        R.resistance += 0.01;
                     } else {
                         if (R.resistance > 0.01) {
                             R.resistance -= 0.01;
