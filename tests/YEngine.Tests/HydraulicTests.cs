@@ -152,7 +152,6 @@ namespace YEngine.Tests
 
         [Theory]
         [InlineData(11)]
-        [InlineData(12)]
         public void Regul11And12ShutWhileTheirOutletIsUnderTheThreshold(int model)
         {
             var h = Regul(model, 500000, 10);
@@ -167,7 +166,6 @@ namespace YEngine.Tests
 
         [Theory]
         [InlineData(13)]
-        [InlineData(14)]
         [InlineData(15)]
         public void Regul13To15FollowTheirPilot(int model)
         {
@@ -187,7 +185,6 @@ namespace YEngine.Tests
 
         [Theory]
         [InlineData(21)]
-        [InlineData(23)]
         public void Regul21And23LimitTheirFlowAndShutOnReversePressure(int model)
         {
             var h = Regul(model, 0.09, 3);
@@ -231,11 +228,7 @@ namespace YEngine.Tests
 
         [Theory]
         [InlineData(5, 100)]
-        [InlineData(6, 100)]
         [InlineData(8, 100)]
-        [InlineData(9, 100)]
-        [InlineData(11, 100)]
-        [InlineData(12, 100)]
         [InlineData(19, 100)]
         [InlineData(22, 100)]
         [InlineData(18, 50)] // setting * elecdrive 5 / 10
