@@ -69,10 +69,10 @@ static class Caller
         return v.StartsWith("0x") ? long.Parse(v.Substring(2), NumberStyles.HexNumber) : long.Parse(v, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Prints the frames that come within half a second of the last one.</summary>
+    /// <summary>Prints the frames that come within one and a half seconds of the last one.</summary>
     static void PrintReplies()
     {
-        for (int waited = 0; waited < 500; waited += 10)
+        for (int waited = 0; waited < 1500; waited += 10)
         {
             if (leninpipeclient() < 8) { Thread.Sleep(10); continue; }
             byte[] header = new byte[8];
