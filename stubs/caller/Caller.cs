@@ -69,10 +69,10 @@ static class Caller
         return v.StartsWith("0x") ? long.Parse(v.Substring(2), NumberStyles.HexNumber) : long.Parse(v, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Prints the frames that come within one and a half seconds of the last one.</summary>
+    /// <summary>Prints the frames that come within five seconds, until none comes for half a second after one.</summary>
     static void PrintReplies()
     {
-        for (int waited = 0; waited < 1500; waited += 10)
+        for (int waited = 0, limit = 5000; waited < limit; waited += 10)
         {
             if (leninpipeclient() < 8) { Thread.Sleep(10); continue; }
             byte[] header = new byte[8];
@@ -82,6 +82,7 @@ static class Caller
             if (rest.Length > 0) readpipeclient((uint)rest.Length, (uint)rest.Length, rest);
             Console.WriteLine("reply id=0x" + id.ToString("x8") + " length=" + length + " " + Convert.ToHexString(rest));
             waited = 0;
+            limit = 500;
         }
     }
 }
