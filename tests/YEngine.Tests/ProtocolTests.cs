@@ -26,7 +26,7 @@ namespace YEngine.Tests
         {
             using (var plain = new Engine(withcaller: false))
             {
-                Assert.Equal(-1, plain.Iterate() == null ? -1 : 0);
+                Assert.Null(plain.Iterate());
                 lock (plain.output) Assert.Contains("YENGINE_E", plain.output[0]);
             }
             using var e = new Engine();
