@@ -69,8 +69,8 @@ int openpipeserver(const char *name)
 
 int closepipeserver(void)
 {
-    if (serverfd >= 0) close(serverfd);
     if (listenfd >= 0) close(listenfd);
+    if (serverfd >= 0) close(serverfd);
     serverfd = listenfd = -1;
     return 0;
 }

@@ -413,7 +413,7 @@ namespace YEngine.Tests
         static ACVoltageSource Alternating(Bench b, double volts, double frequency, double phase)
         {
             var ac = b.sim.Create<ACVoltageSource>();
-            ac.maxVoltage = volts;
+            ac.maxVoltage = -volts;
             ac.frequency = frequency;
             ac.phaseShift = phase;
             b.Ground(ac.leadNeg);
@@ -439,7 +439,7 @@ namespace YEngine.Tests
             var ac = Alternating(b, 24, 50, 90);
             var load = b.Load(ac.leadPos);
             b.Run(1, 0.001);
-            Assert.Equal(-24 * Math.Sin(2 * Math.PI * 50 * b.sim.time - 2 * Math.PI * 50 * 0.001 + Math.PI / 2), load.lead_volt[0], 6);
+            Assert.Equal(24 * Math.Sin(2 * Math.PI * 50 * b.sim.time - 2 * Math.PI * 50 * 0.001 + Math.PI / 2), load.lead_volt[0], 6);
             Assert.Equal(24, Peaks(b, 20, 0.001, load)[0], 3);
             ac.shortcircuit = 1;
             Assert.Equal(0, Peaks(b, 20, 0.001, load)[0], 6);
@@ -507,8 +507,11 @@ namespace YEngine.Tests
             b.sim.Connect(b.Source(24).leadPos, still.leadIn(0));
             b.Ground(still.LeadOut(0));
             var signed = new emot(b.sim, 3) { seuilmini = 2, seuil = 10 };
-            b.sim.Connect(b.Source(-12).leadPos, signed.leadIn(0));
+            b.sim.Connect(b.Source(-30).leadPos, signed.leadIn(0));
             b.Ground(signed.LeadOut(0));
+            var ahead = new emot(b.sim, 3) { seuilmini = 2, seuil = 10 };
+            b.sim.Connect(b.Source(30).leadPos, ahead.leadIn(0));
+            b.Ground(ahead.LeadOut(0));
             var forward = new emot(b.sim, 0) { seuilmini = 2, seuil = 10 };
             var backward = new emot(b.sim, 0) { seuilmini = 2, seuil = 10 };
             for (int phase = 0; phase < 3; phase++)
@@ -517,15 +520,19 @@ namespace YEngine.Tests
                 b.sim.Connect(source.leadPos, forward.leadIn(phase));
                 b.sim.Connect(source.leadPos, backward.leadIn((3 - phase) % 3));
             }
-            foreach (var m in new[] { single, still, signed, forward, backward }) b.Part(m.Process);
+            foreach (var m in new[] { single, still, signed, ahead, forward, backward }) b.Part(m.Process);
             b.Run(400, 0.001);
             Assert.Equal(0.5, single.signedspeed, 2);
             Assert.Equal(0, still.speed);
-            Assert.Equal(new[] { -1, -1.0 }, new[] { signed.sens, signed.speed });
+            // Model 3 answers its signed speed, clamped to 1 both ways.
+            Assert.Equal(new[] { -1, -1.0, 1 }, new[] { signed.sens, signed.signedspeed, ahead.signedspeed });
             // The phase order sets the direction: swapping two phases reverses it.
             Assert.Equal(-1, forward.sens * backward.sens);
             Assert.True(Math.Abs(forward.signedspeed) > 0.5 && forward.signedspeed * forward.angle > 0);
             Assert.Equal(-forward.signedspeed, backward.signedspeed, 2);
+            ac.maxVoltage = 0;
+            b.Run(40, 0.001);
+            Assert.Equal(0, single.signedspeed);
         }
     }
 }

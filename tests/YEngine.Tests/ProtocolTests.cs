@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -82,12 +83,19 @@ namespace YEngine.Tests
         {
             using var e = new Engine();
             e.Iterate(-1);
-            e.Build(0, circuit);
+            // With a 6 V, 0.5 Hz, 90 degree AC source at (5,0).
+            e.Build(0, circuit[0], circuit[1], circuit[2], circuit[3], new Part(5, 1, 105, new[] { 5, 0 }, 6, 0.5, 90));
             Settle();
             Assert.Equal(0, e.Iterate(-1)[103][0]);
             e.Send(Engine.simdoastep, 0u);
             Settle();
-            Assert.Equal(0.24, e.Iterate(-1)[103][0], 4);
+            var v = e.Iterate(-1);
+            Assert.Equal(0.24, v[103][0], 4);
+            Assert.Equal(6, v[105][2], 1);
+            e.Send(Engine.changeval, 0u, 5u, 1u, 6.0);
+            e.Send(Engine.simdoastep, 0u);
+            Settle();
+            Assert.Equal(6, e.Iterate(-1)[105][2], 1);
         }
 
         [Fact]
@@ -108,7 +116,7 @@ namespace YEngine.Tests
             using var e = new Engine();
             e.Build(0, circuit);
             e.Send(Engine.closesim, 0u);
-            Thread.Sleep(200);
+            Assert.Throws<IOException>(() => e.Read());
             e.Connect();
             Assert.Null(e.Iterate());
             Assert.Equal(0, e.Build(0, circuit));

@@ -249,7 +249,7 @@ namespace SharpCircuit
                     if (!onlyconnections)
                     {
                         elm1 = sim[yelm.res].Create<ACVoltageSource>();
-                        elm1.maxVoltage = yelm._params[0];
+                        elm1.maxVoltage = -yelm._params[0];
                         elm1.frequency = yelm._params[1];
                         elm1.phaseShift = yelm._params[2];
                         yelm.elm = elm1;

@@ -751,6 +751,7 @@ namespace YEngine.src.electric {
                             speed = 0;
                             sens = 0;
                         }
+                        if (sens == 0) { signedspeed = 0; }
 
 
                         // Model 5 increases the angle and the other single-winding models decrease
@@ -771,8 +772,9 @@ namespace YEngine.src.electric {
                         // any voltage within plus or minus seuilmini counts as stopped.
                         double V0 = R[0].getVoltageDelta();
                         if (V0 > seuilmini) { speed = (V0 - seuilmini) / seuil; if (speed > 1) { speed = 1; } sens = 1; }
-                        else if (V0 < -seuilmini) { speed = -(-V0 - seuilmini) / seuil; if (speed > 1) { speed = 1; } sens = -1; }
+                        else if (V0 < -seuilmini) { speed = -(-V0 - seuilmini) / seuil; if (speed < -1) { speed = -1; } sens = -1; }
                         else { speed = 0; sens = 0; }
+                        signedspeed = speed;
 
                         angle = angle + (2 * speed * es);
                     }
