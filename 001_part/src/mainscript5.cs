@@ -317,6 +317,12 @@ public class mainscript5 : MonoBehaviour
                   }
                 }
               }
+              GameObject collider = new GameObject();
+              collider.transform.parent = colliders.transform;
+              MeshCollider thiscollider = collider.AddComponent<MeshCollider>();
+              thiscollider.sharedMesh = mesh;
+              var ci = collider.AddComponent<ObiCollider>();
+              ci.Thickness = 0.1f;
       }
       }
       }

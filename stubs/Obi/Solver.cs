@@ -1,8 +1,8 @@
 // Stand-in for the Obi physics package's solver and colliders: ObiSolver steps its particles
 // (gravity, pinned particles, rope edges kept at their rest length, particles pushed out of box
-// colliders and out of each other) once every FixedUpdate, and raises OnCollision with the
+// and mesh colliders and out of each other) once every FixedUpdate, and raises OnCollision with the
 // particle–collider contacts and OnParticleCollision with the particle–particle contacts of that
-// step. ObiCollider makes the BoxCollider on its object an Obi collider, listed in
+// step. ObiCollider makes the BoxCollider or MeshCollider on its object an Obi collider, listed in
 // ObiColliderWorld. Every particle is a point simplex: simplex i is particle i.
 using System;
 using System.Collections.Generic;
@@ -94,9 +94,10 @@ namespace Obi
 		internal override float Distance(Vector3 point, out Vector3 normal, out Vector3 surface)
 		{
 			BoxCollider box = GetComponent<BoxCollider>();
+			MeshCollider meshCollider = GetComponent<MeshCollider>();
 			normal = Vector3.up;
 			surface = point;
-			if (box == null) return float.MaxValue;
+			if (box == null) return meshCollider != null && meshCollider.sharedMesh != null ? MeshDistance(meshCollider.sharedMesh, point, out normal, out surface) : float.MaxValue;
 			Vector3 c = transform.position + box.center, h = box.size / 2, q = point - c;
 			Vector3 d = new Vector3(Math.Abs(q.x) - h.x, Math.Abs(q.y) - h.y, Math.Abs(q.z) - h.z);
 			if (d.x < 0 && d.y < 0 && d.z < 0)
@@ -109,6 +110,55 @@ namespace Obi
 			surface = c + new Vector3(Math.Clamp(q.x, -h.x, h.x), Math.Clamp(q.y, -h.y, h.y), Math.Clamp(q.z, -h.z, h.z));
 			normal = (point - surface).normalized;
 			return (point - surface).magnitude;
+		}
+
+		// Distance to the nearest triangle in world space, negative behind it (its front side winds
+		// clockwise, as in the engine); the normal points out of the front.
+		float MeshDistance(Mesh mesh, Vector3 point, out Vector3 normal, out Vector3 surface)
+		{
+			Vector3[] v = mesh.vertices;
+			float best = float.MaxValue, bestSide = 0;
+			normal = Vector3.up;
+			surface = point;
+			for (int s = 0; s < mesh.subMeshCount; s++)
+			{
+				int[] t = mesh.GetTriangles(s);
+				for (int i = 0; i + 2 < t.Length; i += 3)
+				{
+					Vector3 a = transform.TransformPoint(v[t[i]]), b = transform.TransformPoint(v[t[i + 1]]), c = transform.TransformPoint(v[t[i + 2]]);
+					Vector3 n = Vector3.Cross(b - a, c - a);
+					if (n.sqrMagnitude < 1e-12f) continue;
+					n = n.normalized;
+					Vector3 q = Closest(point, a, b, c);
+					float d = (point - q).magnitude, side = Vector3.Dot(point - q, n);
+					// Where triangles meet at the nearest point, the one the point lies most in front of or behind decides.
+					if (d < best - 1e-6f || (d <= best + 1e-6f && Math.Abs(side) > Math.Abs(bestSide)))
+					{
+						best = d;
+						bestSide = side;
+						surface = q;
+						normal = side < 0 || d < 1e-6f ? n : (point - q) / d;
+					}
+				}
+			}
+			return bestSide < 0 ? -best : best;
+		}
+
+		static Vector3 Closest(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+		{
+			Vector3 n = Vector3.Cross(b - a, c - a);
+			Vector3 q = p - n * (Vector3.Dot(p - a, n) / n.sqrMagnitude);
+			if (Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= 0 && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= 0 && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= 0) return q;
+			Vector3 best = OnSegment(p, a, b), e = OnSegment(p, b, c), f = OnSegment(p, c, a);
+			if ((p - e).sqrMagnitude < (p - best).sqrMagnitude) best = e;
+			if ((p - f).sqrMagnitude < (p - best).sqrMagnitude) best = f;
+			return best;
+		}
+
+		static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+		{
+			Vector3 ab = b - a;
+			return a + ab * Math.Clamp(Vector3.Dot(p - a, ab) / ab.sqrMagnitude, 0f, 1f);
 		}
 	}
 

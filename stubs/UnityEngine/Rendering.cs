@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's mesh and rendering side: Mesh, MeshFilter, Renderer, Material,
-// BoxCollider, PrimitiveType, Resources and Gizmos (which records what is drawn instead of drawing).
+// BoxCollider, MeshCollider, PrimitiveType, Resources and Gizmos (which records what is drawn instead of drawing).
 using System;
 using System.Collections.Generic;
 
@@ -70,6 +70,11 @@ namespace UnityEngine
 	{
 		public Vector3 center;
 		public Vector3 size = new Vector3(1, 1, 1);
+	}
+
+	public class MeshCollider : Component
+	{
+		public Mesh sharedMesh;
 	}
 
 	public enum PrimitiveType { Cube }

@@ -146,15 +146,20 @@ namespace Vuphelper.Tests
 			Assert.All(v.Where(p => System.Math.Abs(p.x - 3.5f) < 0.25f), p => Assert.True(p.y > 0.58f, "inside box 2: " + p));
 		}
 
+		// The boxes above as closed meshes, the second in two submeshes, wound clockwise from outside.
 		[Fact]
-		public void Mainscript5_reads_a_whole_mesh_collider_message_and_answers_the_next_list()
+		public void Mainscript5_reads_a_whole_mesh_collider_message_and_the_closed_meshes_hold_the_rope()
 		{
 			using Helper h = new Helper("mainscript5");
-			Vector3[] quad = { V(0, 0, 0), V(1, 0, 0), V(1, 0, 1), V(0, 0, 1) };
-			h.Send(Of(new object[] { MeshColliders, 2u, 1u, 4u }.Concat(quad.Cast<object>()).Concat(new object[] { 6u, 0, 1, 2, 0, 2, 3 })
-				.Concat(new object[] { 2u, 4u }).Concat(quad.Cast<object>()).Concat(new object[] { 3u, 0, 1, 2, 3u, 0, 2, 3 }).ToArray()));
-			h.Send(Points(0.01f, V(0, 2, 0), V(1, 2, 0)));
-			Assert.InRange(Nearest(Meshes(h.Reply()).Single().v, V(1, 2, 0)), 0.049f, 0.051f);
+			int[] cube = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+			object[] Corners(Vector3 c, Vector3 size) => Enumerable.Range(0, 8).Select(i => (object)V(c.x + ((i & 1) - 0.5f) * size.x, c.y + (((i >> 1) & 1) - 0.5f) * size.y, c.z + (((i >> 2) & 1) - 0.5f) * size.z)).ToArray();
+			h.Send(Of(new object[] { MeshColliders, 2u, 1u, 8u }.Concat(Corners(V(1, 0, 0), V(1, 1, 1))).Append(36u).Concat(cube.Cast<object>())
+				.Concat(new object[] { 2u, 8u }).Concat(Corners(V(3.5f, 0.2f, 0.3f), V(1, 0.6f, 1.2f)))
+				.Append(18u).Concat(cube.Take(18).Cast<object>()).Append(18u).Concat(cube.Skip(18).Cast<object>()).ToArray()));
+			h.Send(Points(0.01f, V(-1, 0.55f, 0), V(5, 0.55f, 0)));
+			Vector3[] v = Meshes(h.Reply()).Single().v;
+			Assert.All(v.Where(p => System.Math.Abs(p.x - 1) < 0.25f), p => Assert.True(p.y > 0.58f, "inside mesh 1: " + p));
+			Assert.All(v.Where(p => System.Math.Abs(p.x - 3.5f) < 0.25f), p => Assert.True(p.y > 0.58f, "inside mesh 2: " + p));
 		}
 
 		[Theory]
