@@ -395,6 +395,38 @@ namespace YEngine.Tests
         }
 
         [Fact]
+        public void CounterCoilsFixedCountContactsAndGatesCarryTheirStateIntoNewParts()
+        {
+            var b = new Bench();
+            var src = b.Source(24);
+            var counter = new ecoil(b.sim, -1, 10, 3, 0);
+            var drive = b.Switch(src.leadPos, counter.leadIn(0));
+            b.Ground(counter.LeadOut(0));
+            b.Ground(counter.LeadOut(1));
+            // fixed-count contacts given a contact count of 3
+            var single = new econtact(b.sim, counter, 3, 28, 0, 0, 0);
+            var transfer = new econtact(b.sim, null, 3, 13, 0, 2, 0);
+            foreach (var k in new[] { single, transfer }) { b.sim.Connect(src.leadPos, k.leadIn(0)); b.Load(k.LeadOut(0)); }
+            b.Load(transfer.LeadOut(1));
+            var gate = new elogic(ref b.sim, 0, 2);
+            b.Part(dt => counter.Process(dt, ref b.yelms));
+            b.Part(single.Process);
+            b.Part(transfer.Process);
+            b.Run(2);
+            drive.setPosition(0);
+            b.Run(5);
+            Assert.Equal(2u, counter.dyncounter);
+            var counter2 = new ecoil(b.sim, -1, 10, 3, 0);
+            var transfer2 = new econtact(b.sim, null, 3, 13, 0, 0, 0);
+            counter2.setpersistentdata(counter.getpersistentdata());
+            transfer2.setpersistentdata(transfer.getpersistentdata());
+            Assert.Equal(2u, counter2.dyncounter);
+            Assert.Equal(2, transfer2.stat);
+            Assert.Equal(single.getpersistendaralength(), single.getpersistentdata().Length);
+            Assert.Equal(gate.getpersistendaralength(), gate.getpersistentdata().Length);
+        }
+
+        [Fact]
         public void SensorClosesOnePathByItsState()
         {
             var b = new Bench();

@@ -31,6 +31,8 @@ namespace YEngine.Tests
         public readonly Process caller, engine;
         public readonly string pipe;
         public readonly List<string> output = new List<string>();
+        /// <summary>When set, Send writes that many bytes of a message, waits, then writes the rest.</summary>
+        public int pauseafter;
         Socket socket;
 
         public static string Folder()
@@ -52,6 +54,13 @@ namespace YEngine.Tests
             Connect();
         }
 
+        /// <summary>A client on a pipe that the test process serves itself.</summary>
+        public Engine(string pipe)
+        {
+            this.pipe = pipe;
+            Connect();
+        }
+
         public void Connect()
         {
             for (int tries = 0; ; tries++)
@@ -70,7 +79,9 @@ namespace YEngine.Tests
             var message = new List<byte>(BitConverter.GetBytes(id));
             message.AddRange(BitConverter.GetBytes((uint)(body.Count + 8)));
             message.AddRange(body);
-            socket.Send(message.ToArray());
+            byte[] m = message.ToArray();
+            if (pauseafter > 0) { socket.Send(m, 0, pauseafter, SocketFlags.None); Thread.Sleep(300); }
+            socket.Send(m, pauseafter, m.Length - pauseafter, SocketFlags.None);
         }
 
         /// <summary>Reads one reply frame: its id and what follows the 8-byte header.</summary>
@@ -137,7 +148,7 @@ namespace YEngine.Tests
         public void Dispose()
         {
             socket.Dispose();
-            if (!engine.HasExited) engine.Kill();
+            if (engine != null && !engine.HasExited) engine.Kill();
             if (caller != null && !caller.HasExited) caller.Kill();
         }
     }

@@ -165,11 +165,14 @@ namespace YEngine.Tests
         }
 
         [Theory]
-        [InlineData(13)]
-        [InlineData(15)]
-        public void Regul13To15FollowTheirPilot(int model)
+        [InlineData(13, true)]
+        [InlineData(15, true)]
+        [InlineData(15, false)] // model 15 runs on its PID even with PID control off
+        public void Regul13To15FollowTheirPilot(int model, bool pid)
         {
+            SharpCircuit.src.zsimsetup.usepidforh = pid;
             var h = Regul(model, 500000, 10);
+            SharpCircuit.src.zsimsetup.usepidforh = true;
             foreach (var (p, open) in new[] { (10, true), (0, false), (10, true) })
             {
                 pilot.maxVoltage = p;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -40,7 +41,9 @@ namespace YEngine.Tests
         public void ConnectiondataBuildsTheCircuitOrAnswersTheMalformedPartsCode()
         {
             using var e = new Engine();
+            e.pauseafter = 12; // the body comes after its header
             Assert.Equal(0, e.Build(0, circuit));
+            e.pauseafter = 0;
             Assert.Equal(-3, e.Build(0, new Part(1, dc, 101, new[] { 0, 0, 1, 0 }, 24)));
             Assert.Equal(-7, e.Build(0, new Part(3, resistance, 103, new[] { 0, 0 }, 100)));
         }
@@ -157,6 +160,43 @@ namespace YEngine.Tests
             e.Send(Engine.changeval, 0u, 6u, 1u, 1.0);
             Settle();
             Assert.Equal(1, e.Iterate()[108][2]);
+        }
+    }
+
+    /// <summary>Program's own message loop run inside the test process, where the debug log can be turned on.</summary>
+    [Collection("Program.ges")]
+    public class DebugLogTests
+    {
+        [Fact]
+        public void ConnectiondataBuildsEveryPartWhileTheDebugLogIsOn()
+        {
+            var method = typeof(SharpCircuit.Program).GetMethod("processincomingcmds", BindingFlags.NonPublic | BindingFlags.Static);
+            var args = new object[5];
+            bool done = false;
+            Assert.Equal(0, SharpCircuit.Program.openpipeserver("yengine_e_debuglog"));
+            var loop = new Thread(() => { while (!done) { try { method.Invoke(null, args); } catch (TargetInvocationException) { } Thread.Sleep(1); } });
+            SharpCircuit.src.zsimsetup.thisisdc = true;
+            try
+            {
+                loop.Start();
+                using var e = new Engine("yengine_e_debuglog");
+                Assert.Equal(0, e.Build(0,
+                    new Part(1, 0, 101, new[] { 0, 0 }, 24),
+                    new Part(2, 3, 102, new[] { 0, 0, 1, 0 }),                        // wire
+                    new Part(3, 10, 103, new[] { 1, 0 }),                             // input
+                    new Part(4, 19, 104, new[] { 2, 0 }, 1, 1),                       // clock
+                    new Part(5, 18, 105, new[] { 0, 0, 3, 0, 4, 0 }, 5),              // flip-flop
+                    new Part(6, 15, 106, new[] { 0, 0, 1, 1, 1, 2, 1, 3, 1, 4, 1, 5, 1, 6, 1, 7, 1, 8, 1, 9, 1, 10, 1, 11 }, 0), // comparator
+                    new Part(7, 17, 107, new[] { 0, 0, 5, 0, 5, 1, 5, 2 }, 0),        // detector
+                    new Part(8, 13, 108, new[] { 0, 0, 6, 0 }, 0)));                  // diode
+            }
+            finally
+            {
+                done = true;
+                loop.Join();
+                SharpCircuit.src.zsimsetup.thisisdc = false;
+                SharpCircuit.Program.closepipeserver();
+            }
         }
     }
 

@@ -1307,7 +1307,7 @@ namespace SharpCircuit
                     {
                         length -= 8;
                         int lenepg;
-                        if (leninpipeserver() >= length)
+                        // The body may come after its header: the read waits until all of it is in.
                         {
                             pg = new byte[length];
                             if ((lenepg = readpipeserver(length, length, pg)) == length)
@@ -2030,7 +2030,7 @@ namespace SharpCircuit
                                                     answer((uint)yelmcmd.connectiondataanswer, -8);
                                                     return;
                                                 }
-                                                if (zsimsetup.thisisdc) Debug.Log("create EWIRE " + params5[0].ToString() + " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
+                                                if (zsimsetup.thisisdc) Debug.Log("create EWIRE x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
                                                     " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
                                                 Y_ELM newelm2;
                                                 newelm2.elm = null;//not here, createsim will instanciate
@@ -2396,9 +2396,8 @@ namespace SharpCircuit
                                                     answer((uint)yelmcmd.connectiondataanswer, -24);
                                                     return;
                                                 }
-                                                if (zsimsetup.thisisdc) Debug.Log("create IN " + params5[0].ToString() +
-                                                    " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
-                                                    " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
+                                                if (zsimsetup.thisisdc) Debug.Log("create IN" +
+                                                    " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString());
                                                 Y_ELM newelm24;
                                                 newelm24.elm = null;//not here, createsim will instanciate
                                                 newelm24.type = type5;
@@ -2515,7 +2514,7 @@ namespace SharpCircuit
                                                         answer((uint)yelmcmd.connectiondataanswer, -44);
                                                         return;
                                                     }
-                                                    if (zsimsetup.thisisdc) Debug.Log("create FLIPFLOP  " + params5[0].ToString() + " " + params5[1].ToString() +
+                                                    if (zsimsetup.thisisdc) Debug.Log("create FLIPFLOP  " + params5[0].ToString() +
                                                      " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
                                                      " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
                                                     Y_ELM newelm18;
@@ -2610,8 +2609,7 @@ namespace SharpCircuit
                                                         return;
                                                     }
                                                     if (zsimsetup.thisisdc) Debug.Log("create HORLOGE  " + params5[0].ToString() + " " + params5[1].ToString() +
-                                                     " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
-                                                     " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
+                                                     " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString());
                                                     Y_ELM newelm23;
                                                     newelm23.elm = null;//not here, createsim will instanciate
                                                     newelm23.type = type5;
@@ -2677,7 +2675,7 @@ namespace SharpCircuit
                                                         answer((uint)yelmcmd.connectiondataanswer, -38);
                                                         return;
                                                     }
-                                                        if (zsimsetup.thisisdc) Debug.Log("create ECOMPAR4BITS  " + params5[0].ToString() + " " + params5[1].ToString() +
+                                                        if (zsimsetup.thisisdc) Debug.Log("create ECOMPAR4BITS  " + params5[0].ToString() +
                                                      " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
                                                      " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
                                                     Y_ELM newelm15;
@@ -2711,7 +2709,7 @@ namespace SharpCircuit
                                                         answer((uint)yelmcmd.connectiondataanswer, -42);
                                                         return;
                                                     }
-                                                    if (zsimsetup.thisisdc) Debug.Log("create EDETECT  " + params5[0].ToString() + " " + params5[1].ToString() +
+                                                    if (zsimsetup.thisisdc) Debug.Log("create EDETECT  " + params5[0].ToString() +
                                                      " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
                                                      " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
                                                     Y_ELM newelm17;
@@ -2746,7 +2744,7 @@ namespace SharpCircuit
                                                         answer((uint)yelmcmd.connectiondataanswer, -34);
                                                         return;
                                                     }
-                                                    if (zsimsetup.thisisdc) Debug.Log("create DIODE  " + params5[0].ToString() + " " + params5[1].ToString() +
+                                                    if (zsimsetup.thisisdc) Debug.Log("create DIODE  " + params5[0].ToString() +
                                                      " x1=" + cons5[0].x.ToString() + " y1=" + cons5[0].y.ToString() +
                                                      " x2=" + cons5[1].x.ToString() + " y2=" + cons5[1].y.ToString());
                                                     Y_ELM newelm13;
@@ -2903,7 +2901,7 @@ namespace SharpCircuit
                     {
                         length -= 8;
                         int lenepg;
-                        if (leninpipeclient() >= length)
+                        // The body may come after its header: the read waits until all of it is in.
                         {
                             pg = new byte[length];
                             if ((lenepg = readpipeclient(length, length, pg)) == length)
@@ -3504,10 +3502,10 @@ namespace SharpCircuit
                                 {
                                     sim[cs].timeStep = DT;
 
-                                    if(simmode == -1 && simdoastep > 0) DT = 1.0;
                                     sim[cs].analyze();
                                     sim[cs].doTicks(1);
                                 });
+                                if(simmode == -1 && simdoastep > 0) DT = 1.0;
                             }
                             
                             if (simdoastep > 0 || simmode != -1)

@@ -250,15 +250,15 @@ namespace YEngine.src.electric
         }
 
         public int getpersistendaralength() {
-            return 6 + R.getpersistendaralength();
+            return 7 + R.getpersistendaralength();
         }
 
         /// <summary>
-        /// Saved layout: stat, onduring, offduring, electricstat, logicstat, lastlogicstat, then R;
-        /// this must match getpersistendaralength's 6.
+        /// Saved layout: stat, onduring, offduring, electricstat, logicstat, lastlogicstat,
+        /// dyncounter, then R; this must match getpersistendaralength's 7.
         /// </summary>
         public double[] getpersistentdata() {
-            double[] a = new double[] { stat, onduring, offduring, electricstat, logicstat, lastlogicstat };
+            double[] a = new double[] { stat, onduring, offduring, electricstat, logicstat, lastlogicstat, dyncounter };
             double[] b = R.getpersistentdata();
             return a.Concat(b).ToArray();
         }
@@ -270,7 +270,8 @@ namespace YEngine.src.electric
             electricstat = (int)P[3];
             logicstat = (int)P[4];
             lastlogicstat = (int)P[5];
-            int start = 6;
+            dyncounter = (uint)P[6];
+            int start = 7;
             int len = R.getpersistendaralength();
             R.setpersistentdata(P.Skip(start).Take(len).ToArray());
             // settime marks the restore moment for the 0.1 release hold in Process.
@@ -453,7 +454,7 @@ namespace YEngine.src.electric
             model = _model;
             ncontacts = _ncontacts;
             // The contact count is limited to 1..128; models with a fixed switch count ignore it
-            // when creating switches, but persistence and the default loop still use ncontacts.
+            // and take their own switch count, which persistence and the default loop then use.
             if (ncontacts > maxcontacts)
                 ncontacts = maxcontacts;
             if (ncontacts < 1)
@@ -497,6 +498,7 @@ namespace YEngine.src.electric
                     break;
 
             }
+            ncontacts = (uint)S.Length;
             // Coils of models 6 and 7 are not linked, so their contacts never follow the coil and
             // keep their initial stat.
             if (attachedcoil != null) {

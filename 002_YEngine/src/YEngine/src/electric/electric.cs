@@ -280,7 +280,7 @@ namespace YEngine.src.electric {
 
         public int getpersistendaralength()
         {
-            int n = 2;
+            int n = 0;
 
             for (int i = 0; i < nin; i++) { n = n + _in[i].getpersistendaralength(); }
             for (int i = 0; i < nout; i++) { n = n + _out[i].getpersistendaralength(); }

@@ -106,8 +106,9 @@ namespace YEngine.src.hydraulic
                 case 15:
 
                     R = sim.Create<Resistor>();
+                    // Model 15 is always run by processwpid, so it gets its PID in both modes.
+                    pid = new PidController.PidController(0.00000001, 0.0000001, 0.0000001, 1000000000, 0.000001);
                     if (zsimsetup.usepidforh) {
-                        pid = new PidController.PidController(0.00000001, 0.0000001, 0.0000001, 1000000000, 0.000001);
                         R.resistance = 0.001;
                         lasttime = Program.ges;
                     } else {
