@@ -288,10 +288,10 @@ public class mainscript : MonoBehaviour
 		}
 
 		// Incoming layout: uint magic, float width, uint point count, then 12 bytes per point. The
-		// whole message must already be in the pipe, because the length is checked against what is
-		// buffered.
+		// 12-byte header must already be in the pipe before it is read; the points are then read
+		// as they come.
 		len = leninpipeserver();
-		if (len >= 4)
+		if (len >= 12)
 		{
 			readpipeserver(4, 4, b);
 			uint magic = BitConverter.ToUInt32(b, 0);
@@ -315,10 +315,8 @@ public class mainscript : MonoBehaviour
 
 					readpipeserver(4, 4, b);
 					uint neededlen = BitConverter.ToUInt32(b, 0);
-					// Bytes still buffered must cover width, count and 12 bytes per point; the
-					// long cast stops a large count from overflowing. If the check fails, the
-					// magic and header are already consumed and the points stay in the pipe.
-					if ((long)len >= 8L + (long)neededlen * 3 * 4)
+					// The header is consumed, so the points are read here even if they have not
+					// all reached the pipe yet; the long cast stops a large count from overflowing.
 					{ 
 						if ((long)neededlen * 4 * 3 > b.Length)
 						{
@@ -416,7 +414,7 @@ public class mainscript : MonoBehaviour
 								}
 							}
 						}
-						for (int q=0;q<nodes.Count;q++)
+						for (int q=0;q<spline.nodes.Count;q++)
                         {
 							UnityEngine.Debug.LogWarning("node" + q + " : x=" + spline.nodes[q].Position.x + " : y=" + spline.nodes[q].Position.y + " : z=" + spline.nodes[q].Position.z+ " : dx=" + spline.nodes[q].Direction.x + " : dy=" + spline.nodes[q].Direction.y + " : dz=" + spline.nodes[q].Direction.z);
 						}

@@ -198,8 +198,7 @@ public class mainscript2 : MonoBehaviour
 		if (pleasesendmeshes == 1 && shape.ShapeRenderer != null && shape.ShapeRenderer.shapeMeshCaches != null)
 		{
 			int n=0;
-			// n counts the non-null meshes, but the loops below take the first n cache entries, so
-			// a null in the middle leaves a later mesh out.
+			// n counts the non-null meshes, and the loops below write each of them, skipping nulls.
 			for (int i = 0; i < shape.ShapeRenderer.shapeMeshCaches.Count; i++)
 			{
 				if (shape.ShapeRenderer.shapeMeshCaches[i].mesh != null)
@@ -207,13 +206,14 @@ public class mainscript2 : MonoBehaviour
 					n++;
 				}
 			}
-			// The flag is cleared even when no mesh exists yet, so no retry happens in that case.
-			pleasesendmeshes = 0;
+			// The flag stays set while no mesh exists yet, so the send is tried again on the next
+			// fixed step.
 			if (n > 0)
 			{
+				pleasesendmeshes = 0;
 				uint len2 = 12;
 				int debugstarttime = Environment.TickCount;
-				for (int i = 0; i < n; i++)
+				for (int i = 0; i < shape.ShapeRenderer.shapeMeshCaches.Count; i++)
 				{
 					var m = shape.ShapeRenderer.shapeMeshCaches[i].mesh;
 
@@ -242,7 +242,7 @@ public class mainscript2 : MonoBehaviour
 				bb = BitConverter.GetBytes((uint)n);
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
-				for (int i = 0; i < n; i++)
+				for (int i = 0; i < shape.ShapeRenderer.shapeMeshCaches.Count; i++)
 				{
 					var m = shape.ShapeRenderer.shapeMeshCaches[i].mesh;
 					if (m)
@@ -299,7 +299,7 @@ public class mainscript2 : MonoBehaviour
 		}
 
 		len = leninpipeserver();
-		if (len >= 4)
+		if (len >= 12)
 		{
 			readpipeserver(4, 4, b);
 			uint magic = BitConverter.ToUInt32(b, 0);
@@ -307,8 +307,8 @@ public class mainscript2 : MonoBehaviour
 			{
 				shape.ShapeData.ShapeType = ShapeType.PolyLine;
 				shape.ShapeData.IsFillEnabled = false;
-				// Points from the previous request are cleared as soon as the magic is read, even
-				// if the rest of the message is not accepted.
+				// Points from the previous request are cleared as soon as the magic is read; the
+				// rest of the message is then read as it comes.
 				shape.ShapeData.ClearPolyPoints();
 
 				if (len >= 12)
@@ -320,9 +320,8 @@ public class mainscript2 : MonoBehaviour
 
 					readpipeserver(4, 4, b);
 					uint neededlen = BitConverter.ToUInt32(b, 0);
-					// Same length check as in mainscript: width, count and 12 bytes per point must
-					// already be buffered.
-					if ((long)len >= 8L + (long)neededlen * 3 * 4)
+					// As in mainscript, the points are read even if they have not all reached the
+					// pipe yet.
 					{
 						if ((long)neededlen * 4 * 3 > b.Length)
 						{

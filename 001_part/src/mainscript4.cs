@@ -220,18 +220,19 @@ public class mainscript4 : MonoBehaviour {
 		     }
 		}
 		int avail=leninpipeserver ();
-		if (avail >= 4) {
+		if (avail >= 8) {
 			readpipeserver (4, 4, b);
 			Int32 len = BitConverter.ToInt32 (b, 0);
-			if (len == 0x10111213 && avail >= 12) {
+			if (len == 0x10111213 && avail >= 8) {
 				readpipeserver (4, 4, b);
 				float width=BitConverter.ToSingle(b,0);
 		        Debug.LogWarning("width:"+width.ToString());
 				readpipeserver (4, 4, b);
 				UInt32 nbox=BitConverter.ToUInt32(b,0);
-				if(nbox <= b.Length/(4*3) && avail >= 8+nbox*3*4) {
-					readpipeserver(nbox*4*3,nbox*4*3,b);
+				if(nbox > b.Length/(4*3)) b = new byte[nbox*4*3];
+				if(readpipeserver(nbox*4*3,nbox*4*3,b) == nbox*4*3) {
 					if (rope) {
+						Destroy(rope.GetComponent<ObiRope>().ropeBlueprint);
 						Destroy(rope);
 					}
 					rope = new GameObject("rope", typeof(ObiRope), typeof(ObiRopeExtrudedRenderer),typeof(ObiPathSmoother));
@@ -286,11 +287,11 @@ public class mainscript4 : MonoBehaviour {
 					}
 
 				}
-			} else if (len == 0x10111214 && avail>=12) {
+			} else if (len == 0x10111214 && avail>=8) {
 				readpipeserver (4, 4, b);
 				UInt32 nbox = BitConverter.ToUInt32 (b, 0);
-				if(nbox <= b.Length/(4*3*2) && avail >= 8+nbox*3*4*2) {
-					readpipeserver(nbox*4*3*2,nbox*4*3*2,b);
+				if(nbox > b.Length/(4*3*2)) b = new byte[nbox*4*3*2];
+				if(readpipeserver(nbox*4*3*2,nbox*4*3*2,b) == nbox*4*3*2) {
 					if(lastnbox!=nbox) {
 						if(colliders) {
 							Destroy(colliders);

@@ -47,10 +47,10 @@ public class mainscript5 : MonoBehaviour
   [DllImport("pipecomdll2.dll", CallingConvention = CallingConvention.Cdecl)]
   public static extern int readpipeclient(uint minlen, uint maxlen, byte[] data);
 
-  [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall)]
   public static extern bool IsWindow(uint hwnd);
 
-  [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall)]
   public static extern bool CloseWindow(IntPtr hwnd);
 
   [DllImport("user32.dll", SetLastError = true)]
@@ -265,7 +265,7 @@ public class mainscript5 : MonoBehaviour
       }
     }
     len = leninpipeserver();
-    { if(len>= 4)
+    { if(len>= 8)
     {
       readpipeserver(4, 4, b);
       int cmd = BitConverter.ToInt32(b,0);
@@ -331,13 +331,13 @@ public class mainscript5 : MonoBehaviour
       break;
       case 0x10111214:
       {
-      if(len>= (4+4+4))
+      if(len>= (4+4))
       {
         readpipeserver(4, 4, b);
         uint ncoll = BitConverter.ToUInt32(b,0);
-        if(ncoll <= b.Length/(3*4*2) && len>= (4+4+((int)ncoll*3*4*2)))
+        if(ncoll > b.Length/(3*4*2)) b = new byte[ncoll*3*4*2];
+        if(readpipeserver(ncoll*3*4*2, ncoll*3*4*2, b) == ncoll*3*4*2)
         {
-          readpipeserver(ncoll*3*4*2, ncoll*3*4*2, b);
 
           if(lastnbox!=ncoll)
         {
@@ -376,17 +376,18 @@ public class mainscript5 : MonoBehaviour
       break;
       case 0x10111213:
     {
-      if(len>=(4+4+4))
+      if(len>=(4+4))
       {
         readpipeserver(4, 4, b);
         float size = BitConverter.ToSingle(b,0);
         Debug.LogWarning("width:" + size);
         readpipeserver(4, 4, b);
         UInt32 nverts = BitConverter.ToUInt32(b,0);
-        if(nverts <= b.Length/(3*4) && len>= (4+4+ (nverts*3*4)))
+        if(nverts > b.Length/(3*4)) b = new byte[nverts*3*4];
+        if(readpipeserver(nverts*3*4, nverts*3*4, b) == nverts*3*4)
         {
-          readpipeserver(nverts*3*4, nverts*3*4, b);
 
+          if(rope)Destroy(rope.GetComponent<ObiRope>().ropeBlueprint);
           if(rope)Destroy(rope);
           rope = new GameObject("rope", typeof(ObiRope),typeof(ObiRopeExtrudedRenderer),typeof(ObiPathSmoother));
           rope.transform.parent = obisolver.transform;
@@ -427,7 +428,7 @@ public class mainscript5 : MonoBehaviour
           newvertex = new Vector3(nx, ny, nz);
           vertex = new Vector3(x,y,z);
           lastvertex = new Vector3(nx, ny, nz);
-          tangent = (lastvertex-newvertex).normalized;
+          tangent = (newvertex-vertex).normalized;
         blueprint.path.AddControlPoint(vertex, -tangent, tangent, new Vector3(0,0,0), 0.1f, 0.1f, size*50, filter, Color.white, ""+i);  // Adding control points automatically refreshes the path.
 
           if(i==0)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 using static Vuphelper.Tests.Msg;
@@ -129,6 +130,13 @@ namespace Vuphelper.Tests
 			Assert.InRange(Nearest(v, a[0]), 0.049f, 0.051f);
 			Assert.InRange(Nearest(v, a[2]), 0.049f, 0.051f);
 			Assert.InRange(Nearest(v, a[1]), 0, 0.3f);
+
+			// Each point's handles lie along the way to the next point, as in mainscript4: the path swings
+			// out past (1,0,0) before it turns to (1,0,1), 2.55 long; with no handles it runs straight, 2 long.
+			h.Send(Points(0.01f, V(0, 0, 0), V(1, 0, 0), V(1, 0, 1)));
+			v = Meshes(h.Reply()).Single().v;
+			Vector3[] centre = Enumerable.Range(0, v.Length / 8).Select(r => v.Skip(8 * r).Take(8).Aggregate((p, q) => p + q) / 8).ToArray();
+			Assert.InRange(Enumerable.Range(1, centre.Length - 1).Sum(i => (centre[i] - centre[i - 1]).magnitude), 2.3f, 2.6f);
 		}
 
 		// mainscript4 grows each box by 0.2, mainscript5 gives its ObiCollider a thickness of 0.1:
@@ -160,6 +168,36 @@ namespace Vuphelper.Tests
 			Vector3[] v = Meshes(h.Reply()).Single().v;
 			Assert.All(v.Where(p => System.Math.Abs(p.x - 1) < 0.25f), p => Assert.True(p.y > 0.58f, "inside mesh 1: " + p));
 			Assert.All(v.Where(p => System.Math.Abs(p.x - 3.5f) < 0.25f), p => Assert.True(p.y > 0.58f, "inside mesh 2: " + p));
+		}
+
+		// The list reaches the pipe in three writes: part of its header, the rest of it with one point, the
+		// other points. It is answered whole, and the next list gets its own answer.
+		[Theory]
+		[InlineData("mainscript")]
+		[InlineData("mainscript2")]
+		[InlineData("mainscript4")]
+		[InlineData("mainscript5")]
+		public void A_list_that_arrives_in_parts_is_answered_and_so_is_the_next(string scene)
+		{
+			using Helper h = new Helper(scene);
+			Vector3[] a = Zigzag(6), b = { V(0, 3, 0), V(2, 3, 0) };
+			void AnswerEndsAt(Vector3[] sent)
+			{
+				byte[] reply = h.Reply();
+				Assert.NotNull(reply);
+				Vector3[] v = Meshes(reply, scene == "mainscript2" ? 2 : 1).SelectMany(x => x.v).ToArray();
+				Assert.InRange(Nearest(v, sent[0]), 0, 0.11f);
+				Assert.InRange(Nearest(v, sent[sent.Length - 1]), 0, 0.11f);
+			}
+			byte[] m = Points(0.02f, a);
+			h.Send(m[..8]);
+			Thread.Sleep(300);
+			h.Send(m[8..24]);
+			Thread.Sleep(300);
+			h.Send(m[24..]);
+			AnswerEndsAt(a);
+			h.Send(Points(0.02f, b));
+			AnswerEndsAt(b);
 		}
 
 		[Theory]
