@@ -191,13 +191,12 @@ namespace SharpCircuit
                 for (int res = to; res <= yelm.res; res++) sim[res] = new Circuit();
             }
 
-            UInt32 t = yelm.type;
-            switch (t)
+            switch (yelm.type)
             {
                 default:
                     return;
 
-                case 0:
+                case (UInt32)yelmt.y_dcsource:
                     DCVoltageSource elm0 = null;
                     if (!onlyconnections)
                     {
@@ -220,7 +219,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 16://econ
+                case (UInt32)yelmt.y_emp://econ
                     if (yelm.model == 5)
                     {
                         int contactnumber = (int)yelm._params[1];
@@ -244,7 +243,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 1:
+                case (UInt32)yelmt.y_ac:
                     ACVoltageSource elm1 = null;
                     if (!onlyconnections)
                     {
@@ -267,7 +266,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 2:
+                case (UInt32)yelmt.y_resistance:
                     {
                         Resistor elm2 = null;
                         if (!onlyconnections)
@@ -295,7 +294,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 10://R inf (inemp)
+                case (UInt32)yelmt.y_in://R inf (inemp)
                     {
                         electric.ein elm10 = null;
                         if (!onlyconnections)
@@ -313,7 +312,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 3:
+                case (UInt32)yelmt.y_wire:
                     {
                         Resistor elm3 = null;
                         if (!onlyconnections)
@@ -339,7 +338,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 4:
+                case (UInt32)yelmt.y_coil:
                     {
                         electric.ecoil elm4 = null;
                         if (!onlyconnections)
@@ -363,7 +362,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 9: //valdrv coil
+                case (UInt32)yelmt.y_valdrv: //valdrv coil
                     {
                         electric.ecoil elm9 = null;
                         if (!onlyconnections)
@@ -387,7 +386,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 12: //valdrv ein
+                case (UInt32)yelmt.y_lampe: //valdrv ein
                     {
                         electric.ein elm12 = null;
                         if (!onlyconnections)
@@ -409,7 +408,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 5:
+                case (UInt32)yelmt.y_contacteur:
                     {
                         electric.ecoil stc = null;
                         int coilumber = (int)yelm._params[0];
@@ -476,7 +475,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 21:
+                case (UInt32)yelmt.y_sensor:
                     {
                         int mode = (int)yelm._params[0];
                         electric.esensor elm21 = null;
@@ -494,7 +493,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 7:
+                case (UInt32)yelmt.y_microsc:
                     {
                         int stjfs = (int)yelm._params[0];
                         int cnt = (int)yelm._params[1];
@@ -607,7 +606,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 8:
+                case (UInt32)yelmt.y_mot:
                     {
                         int cnt = (int)yelm._params[0];
                         electric.emot elm8 = null;
@@ -661,7 +660,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 11://cpt
+                case (UInt32)yelmt.y_cpt://cpt
                     {
                         int cnt = (int)yelm._params[0];
                         uint hrutj = (uint)yelm._params[1];
@@ -702,7 +701,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 18:
+                case (UInt32)yelmt.y_flipflop:
                     {
                         int cnt = (int)yelm._params[0];
                         electric.eflipflop elm18 = null;
@@ -727,7 +726,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 20:
+                case (UInt32)yelmt.y_logic:
                     {
                         int cnt = (int)yelm._params[0];
                         electric.elogic elm20 = null;
@@ -752,7 +751,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 19:
+                case (UInt32)yelmt.y_horloge:
                     {
                         int cnt = (int)yelm._params[0];
                         electric.ehorloge elm19 = null;
@@ -777,7 +776,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 6: //ON/OFF Output
+                case (UInt32)yelmt.y_out: //ON/OFF Output
                     {
                         electric.eout elm6 = null;
                         if (!onlyconnections)
@@ -801,7 +800,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 13: //Diode
+                case (UInt32)yelmt.y_diode: //Diode
                     {
                         electric.ediode elm13 = null;
                         if (!onlyconnections)
@@ -825,7 +824,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 14: //ercodcs
+                case (UInt32)yelmt.y_ercodcs: //ercodcs
                     {
                         electric.ercodcs elm14 = null;
                         if (!onlyconnections)
@@ -849,7 +848,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 17:
+                case (UInt32)yelmt.y_detect:
                     {
                         electric.edetect elm17 = null;
                         if (!onlyconnections)
@@ -886,7 +885,7 @@ namespace SharpCircuit
                     }
                     break;
 
-                case 15://ecomp4bits
+                case (UInt32)yelmt.y_ecomp4bits://ecomp4bits
                     {
                         electric.ecomp4bits elm15 = null;
                         if (!onlyconnections)
