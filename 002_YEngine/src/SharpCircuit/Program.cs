@@ -101,7 +101,7 @@ namespace SharpCircuit
             if (name == null)
             {
                 byte[] p = new byte[8 * 3 + 4];
-                Array.Copy(BitConverter.GetBytes((UInt32)0x11111111U), 0, p, 0, 4);
+                Array.Copy(BitConverter.GetBytes(0x11111111U), 0, p, 0, 4);
                 Array.Copy(BitConverter.GetBytes((UInt32)(p.Length)), 0, p, 4, 4);
                 Array.Copy(BitConverter.GetBytes(colnum), 0, p, 8, 4);
                 Array.Copy(BitConverter.GetBytes(ges), 0, p, 12, 8);
@@ -111,7 +111,7 @@ namespace SharpCircuit
             else
             {
                 byte[] p = new byte[8 * 3 + 4 + 256];
-                Array.Copy(BitConverter.GetBytes((UInt32)0x11111112U), 0, p, 0, 4);
+                Array.Copy(BitConverter.GetBytes(0x11111112U), 0, p, 0, 4);
                 Array.Copy(BitConverter.GetBytes((UInt32)(p.Length)), 0, p, 4, 4);
                 Array.Copy(BitConverter.GetBytes(colnum), 0, p, 8, 4);
                 Array.Copy(BitConverter.GetBytes(ges), 0, p, 12, 8);
@@ -170,7 +170,7 @@ namespace SharpCircuit
             }
             else
             {
-                Y_CON2 ycon3 = new Y_CON2 { lead = (LEAD == null ? null : LEAD), objs = new List<int> { index }, res = res};
+                Y_CON2 ycon3 = new Y_CON2 { lead = LEAD, objs = new List<int> { index }, res = res};
                 ycons.Add(ycon, ycon3);
             }
         }
@@ -178,7 +178,7 @@ namespace SharpCircuit
         private static void addelm(ref Y_ELM yelm, int index,
             ref List<Y_ELM> yelms,ref Circuit[] sim,
             ref Dictionary<Y_CON, Y_CON2> ycons,
-            ref List<Y_RES> yrees, bool onlyconnections)
+            ref List<Y_RES> yress, bool onlyconnections)
         {
             if (yelm.elm != null) return;
             if (yelm.replacedby != -1) return;
@@ -411,13 +411,13 @@ namespace SharpCircuit
                 case (UInt32)yelmt.y_contacteur:
                     {
                         electric.ecoil stc = null;
-                        int coilumber = (int)yelm._params[0];
-                        if (coilumber != -1)
+                        int coilnumber = (int)yelm._params[0];
+                        if (coilnumber != -1)
                         {
                             for (int yel = 1; yel < yelms.Count; yel++)
                             {
                                 if (yelms[yel].deleted) continue;
-                                if (yelms[yel].unic == coilumber)
+                                if (yelms[yel].unic == coilnumber)
                                 {
                                     stc = (electric.ecoil)yelms[yel].elm;
                                     break;
@@ -495,55 +495,55 @@ namespace SharpCircuit
 
                 case (UInt32)yelmt.y_microsc:
                     {
-                        int stjfs = (int)yelm._params[0];
+                        int ncontacts = (int)yelm._params[0];
                         int cnt = (int)yelm._params[1];
-                        electric.emiscelec elm71 = null;
+                        electric.emiscelec elm7 = null;
                         if (!onlyconnections)
                         {
                             if (cnt == 4 || cnt == 5)
-                                elm71 = new electric.emiscelec(sim[yelm.res], cnt, (uint)stjfs, yelm._params[2], yelm._params[3], yelm._params[4], yelm._params[5]);
+                                elm7 = new electric.emiscelec(sim[yelm.res], cnt, (uint)ncontacts, yelm._params[2], yelm._params[3], yelm._params[4], yelm._params[5]);
                             else
-                                elm71 = new electric.emiscelec(sim[yelm.res], cnt, (uint)stjfs, 0, 0, 0, 0);
-                            yelm.elm = elm71;
+                                elm7 = new electric.emiscelec(sim[yelm.res], cnt, (uint)ncontacts, 0, 0, 0, 0);
+                            yelm.elm = elm7;
                         }
                         switch (cnt)
                         {
                             default: break;
 
                             case 10: //tri
-                                connectelm(ref sim, yelm.res,ref ycons, yelm.cons[0], index, (elm71 == null ? null : elm71.LeadOut(0)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm71 == null ? null : elm71.LeadOut(1)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm71 == null ? null : elm71.LeadOut(2)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm71 == null ? null : elm71.LeadOut(3)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[4], index, (elm71 == null ? null : elm71.LeadOut(4)), onlyconnections);
+                                connectelm(ref sim, yelm.res,ref ycons, yelm.cons[0], index, (elm7 == null ? null : elm7.LeadOut(0)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm7 == null ? null : elm7.LeadOut(1)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm7 == null ? null : elm7.LeadOut(2)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm7 == null ? null : elm7.LeadOut(3)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[4], index, (elm7 == null ? null : elm7.LeadOut(4)), onlyconnections);
                                 break;
 
                             case 2:
-                                if (elm71 != null)
+                                if (elm7 != null)
                                 {
                                     if (yelm._params[2] == 0)
-                                        elm71.transfratio = 1;
+                                        elm7.transfratio = 1;
                                     else
-                                        elm71.transfratio = yelm._params[3] / yelm._params[2];
+                                        elm7.transfratio = yelm._params[3] / yelm._params[2];
                                 }
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[0], index, (elm71 == null ? null : elm71.leadIn(0)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm71 == null ? null : elm71.leadIn(1)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm71 == null ? null : elm71.LeadOut(0)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm71 == null ? null : elm71.LeadOut(1)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[0], index, (elm7 == null ? null : elm7.leadIn(0)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm7 == null ? null : elm7.leadIn(1)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm7 == null ? null : elm7.LeadOut(0)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm7 == null ? null : elm7.LeadOut(1)), onlyconnections);
                                 break;
 
                             case 3:
-                                if (elm71 != null)
+                                if (elm7 != null)
                                 {
                                     if (yelm._params[2] == 0)
-                                        elm71.transfratio = 1;
+                                        elm7.transfratio = 1;
                                     else
-                                        elm71.transfratio = yelm._params[3] / yelm._params[2];
+                                        elm7.transfratio = yelm._params[3] / yelm._params[2];
                                 }
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[0], index, (elm71 == null ? null : elm71.leadIn(0)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm71 == null ? null : elm71.leadIn(1)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm71 == null ? null : elm71.LeadOut(0)), onlyconnections);
-                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm71 == null ? null : elm71.LeadOut(1)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[0], index, (elm7 == null ? null : elm7.leadIn(0)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[1], index, (elm7 == null ? null : elm7.leadIn(1)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[2], index, (elm7 == null ? null : elm7.LeadOut(0)), onlyconnections);
+                                connectelm(ref sim, yelm.res, ref ycons, yelm.cons[3], index, (elm7 == null ? null : elm7.LeadOut(1)), onlyconnections);
                                 break;
 
                             case 4:
@@ -551,12 +551,12 @@ namespace SharpCircuit
                                 {
                                     if (ycons.TryGetValue(yelm.cons[conidx], out ycon))
                                     {
-                                        if (!onlyconnections) sim[yelm.res].Connect(elm71.getlead(conidx), ycon.lead);
+                                        if (!onlyconnections) sim[yelm.res].Connect(elm7.getlead(conidx), ycon.lead);
                                         ycon = ycons[yelm.cons[conidx]]; ycon.objs.Add(index); ycons[yelm.cons[conidx]] = ycon;
                                     }
                                     else
                                     {
-                                        Y_CON2 ycon3 = new Y_CON2 { lead = (elm71 == null ? null : elm71.getlead(conidx)), objs = new List<int> { index } , res=yelm.res};
+                                        Y_CON2 ycon3 = new Y_CON2 { lead = (elm7 == null ? null : elm7.getlead(conidx)), objs = new List<int> { index } , res=yelm.res};
                                         ycons.Add(yelm.cons[conidx], ycon3);
                                     }
                                 }
@@ -567,12 +567,12 @@ namespace SharpCircuit
                                 {
                                     if (ycons.TryGetValue(yelm.cons[conidx], out ycon))
                                     {
-                                        if (!onlyconnections) sim[yelm.res].Connect(elm71.getlead(conidx), ycon.lead);
+                                        if (!onlyconnections) sim[yelm.res].Connect(elm7.getlead(conidx), ycon.lead);
                                         ycon = ycons[yelm.cons[conidx]]; ycon.objs.Add(index); ycons[yelm.cons[conidx]] = ycon;
                                     }
                                     else
                                     {
-                                        Y_CON2 ycon3 = new Y_CON2 { lead = (elm71 == null ? null : elm71.getlead(conidx)), objs = new List<int> { index } , res=yelm.res };
+                                        Y_CON2 ycon3 = new Y_CON2 { lead = (elm7 == null ? null : elm7.getlead(conidx)), objs = new List<int> { index } , res=yelm.res };
                                         ycons.Add(yelm.cons[conidx], ycon3);
                                     }
                                 }
@@ -584,18 +584,18 @@ namespace SharpCircuit
                             case 7:
                             case 8:
                             case 9:
-                                for (int conidx = 0; conidx < stjfs; conidx++)
+                                for (int conidx = 0; conidx < ncontacts; conidx++)
                                 {
                                     for (int cc = 0; cc < 2; cc++)
                                     {
                                         if (ycons.TryGetValue(yelm.cons[cc + conidx * 2], out ycon))
                                         {
-                                            if (!onlyconnections) sim[yelm.res].Connect((cc == 0 ? elm71.leadIn(conidx) : elm71.LeadOut(conidx)), ycon.lead);
+                                            if (!onlyconnections) sim[yelm.res].Connect((cc == 0 ? elm7.leadIn(conidx) : elm7.LeadOut(conidx)), ycon.lead);
                                             ycon = ycons[yelm.cons[cc + conidx * 2]]; ycon.objs.Add(index); ycons[yelm.cons[cc + conidx * 2]] = ycon;
                                         }
                                         else
                                         {
-                                            Y_CON2 ycon3 = new Y_CON2 { lead = (elm71 == null ? null : (cc == 0 ? elm71.leadIn(conidx) : elm71.LeadOut(conidx))), objs = new List<int> { index } , res=yelm.res};
+                                            Y_CON2 ycon3 = new Y_CON2 { lead = (elm7 == null ? null : (cc == 0 ? elm7.leadIn(conidx) : elm7.LeadOut(conidx))), objs = new List<int> { index } , res=yelm.res};
                                             ycons.Add(yelm.cons[cc + conidx * 2], ycon3);
                                         }
                                     }
@@ -663,11 +663,11 @@ namespace SharpCircuit
                 case (UInt32)yelmt.y_cpt://cpt
                     {
                         int cnt = (int)yelm._params[0];
-                        uint hrutj = (uint)yelm._params[1];
+                        uint pred = (uint)yelm._params[1];
                         electric.ecpt elm11 = null;
                         if (!onlyconnections)
                         {
-                            elm11 = new electric.ecpt(ref sim[yelm.res], cnt, hrutj, yelm.userparam);
+                            elm11 = new electric.ecpt(ref sim[yelm.res], cnt, pred, yelm.userparam);
                             yelm.elm = elm11;
                         }
                         switch (cnt)
@@ -967,7 +967,7 @@ namespace SharpCircuit
 
         static void replacewires(ref Circuit[] sim,
             ref List<Y_ELM> yelms, ref Dictionary<Y_CON, Y_CON2> ycons,
-            ref List<Y_RES> yress, bool onlygetconnecions)
+            ref List<Y_RES> yress, bool onlygetconnections)
         {
             bool restartrearange;
             do
@@ -1149,7 +1149,7 @@ namespace SharpCircuit
             }
 
             List<Y_CON2> ycon2 = ycons.Values.ToList();
-            int yourtick = Environment.TickCount;
+            int starttick = Environment.TickCount;
             for (int ycn = 0; ycn < ycon2.Count; ycn++)
             {
                 List<int> ydms = new List<int>();
@@ -1257,7 +1257,7 @@ namespace SharpCircuit
                 }
             }
 
-            if (zsimsetup.thisisdc) Debug.Log("opti réseau mort:" + (Environment.TickCount - yourtick).ToString() + "ms");
+            if (zsimsetup.thisisdc) Debug.Log("opti réseau mort:" + (Environment.TickCount - starttick).ToString() + "ms");
 
             ycons = new Dictionary<Y_CON, Y_CON2>();
             if (zsimsetup.preoptimizereplacewires)
@@ -1287,7 +1287,7 @@ namespace SharpCircuit
         }
 
         private static void processincomingcmds(ref Circuit[] sim,
-            ref List<Y_ELM> curyelms, ref List<Y_ELM> futureylms,
+            ref List<Y_ELM> curyelms, ref List<Y_ELM> futureyelms,
             ref Dictionary<Y_CON, Y_CON2> ycons,
             ref List<Y_RES> curyress)
         {
@@ -1305,18 +1305,17 @@ namespace SharpCircuit
                     if (length > 8)
                     {
                         length -= 8;
-                        int lenepg;
                         // The body may come after its header: the read waits until all of it is in.
                         {
                             pg = new byte[length];
-                            if ((lenepg = readpipeserver(length, length, pg)) == length)
+                            if (readpipeserver(length, length, pg) == length)
                             {
                                 dlgcount++;
                                 switch ((yelmcmd)cmdid)
                                 {
                                     case yelmcmd.AMsg:
                                         UInt32 unic = length >= 4 ? BitConverter.ToUInt32(pg, 0) : 0;
-                                        answer(((UInt32)yelmcmd.AMsgAnswer), 0);
+                                        answer((UInt32)yelmcmd.AMsgAnswer, 0);
                                         Environment.Exit(0);
                                         return;
 
@@ -1391,17 +1390,17 @@ namespace SharpCircuit
 
                                                     case (UInt32)yelmt.y_contacteur:
                                                         if (ctldata != 0) break;
-                                                        ((electric.econtact)curyelms[yel].elm).stat = ((int)value1);
+                                                        ((electric.econtact)curyelms[yel].elm).stat = (int)value1;
                                                         break;
 
                                                     case (UInt32)yelmt.y_sensor:
                                                         if (ctldata != 0) break;
-                                                        ((electric.esensor)curyelms[yel].elm).stat = ((int)value1);
+                                                        ((electric.esensor)curyelms[yel].elm).stat = (int)value1;
                                                         break;
 
                                                     case (UInt32)yelmt.y_microsc:
                                                         if (ctldata != 0) break;
-                                                        ((electric.emiscelec)curyelms[yel].elm).stat = ((int)value1);
+                                                        ((electric.emiscelec)curyelms[yel].elm).stat = (int)value1;
                                                         break;
 
                                                     case (UInt32)yelmt.y_dcsource:
@@ -1567,7 +1566,7 @@ namespace SharpCircuit
                                         int sendpsz = 0;
                                         pushuint((UInt32)yelmcmd.iterationanswer, ref sendpsz, ref sendpg);
                                         pushuint(ready2send, ref sendpsz, ref sendpg);
-                                        pushuint((UInt32)2, ref sendpsz, ref sendpg);
+                                        pushuint(2, ref sendpsz, ref sendpg);
                                         pushint(globalerror, ref sendpsz, ref sendpg);
                                         pushdouble((sim == null ? 10000 : globales), ref sendpsz, ref sendpg);
                                         pushint((sim == null ? 0 : sim[0].circuitMatrixSize), ref sendpsz, ref sendpg);
@@ -1579,58 +1578,58 @@ namespace SharpCircuit
                                             switch (yelms[yel].type)
                                             {
                                                 case (UInt32)yelmt.y_dcsource:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)3, ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : yelms[yel].unic), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((DCVoltageSource)yelms[yel].elm).current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : -((DCVoltageSource)yelms[yel].elm).getVoltageDelta()), ref sendpsz, ref sendpg);
                                                     break;
 
                                                 case (UInt32)yelmt.y_emp:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)3, ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : yelms[yel].unic), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.econ)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.econ)yelms[yel].elm).R.getVoltageDelta()), ref sendpsz, ref sendpg);
                                                     break;
 
                                                 case (UInt32)yelmt.y_ac:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)3, ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : yelms[yel].unic), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((ACVoltageSource)yelms[yel].elm).current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((ACVoltageSource)yelms[yel].elm).lead_volt[1]), ref sendpsz, ref sendpg);
                                                     break;
 
                                                 case (UInt32)yelmt.y_resistance:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)3, ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((Resistor)yelms[yel].elm).current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((Resistor)yelms[yel].elm).lead_volt[0]), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((Resistor)yelms[yel].elm).lead_volt[1]), ref sendpsz, ref sendpg);
                                                     break;
 
                                                 case (UInt32)yelmt.y_in:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)3, ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ein)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ein)yelms[yel].elm).R.getVoltageDelta()), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ein)yelms[yel].elm).stat), ref sendpsz, ref sendpg);
                                                     break;
 
                                                 case (UInt32)yelmt.y_coil:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
                                                     if (yelms[yel].model == 2 ||
                                                         yelms[yel].model == 9 ||
                                                         yelms[yel].model == 10)
                                                     {
-                                                        pushuint((UInt32)(10), ref sendpsz, ref sendpg);
+                                                        pushuint(10, ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.lead_volt[1]), ref sendpsz, ref sendpg);
@@ -1647,7 +1646,7 @@ namespace SharpCircuit
                                                     }
                                                     else
                                                     {
-                                                        pushuint((UInt32)(6), ref sendpsz, ref sendpg);
+                                                        pushuint(6, ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
                                                         pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.lead_volt[1]), ref sendpsz, ref sendpg);
@@ -1658,9 +1657,9 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_valdrv:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(5), ref sendpsz, ref sendpg);
+                                                    pushuint(5, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : yelms[yel].model), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ecoil)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
@@ -1669,9 +1668,9 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_lampe:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(5), ref sendpsz, ref sendpg);
+                                                    pushuint(5, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : yelms[yel].model), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ein)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ein)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
@@ -1680,7 +1679,7 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_contacteur:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
                                                     
                                                     switch (yelms[yel].model)
@@ -1690,7 +1689,7 @@ namespace SharpCircuit
                                                         case 24:
                                                         case 25:
                                                         case 43:
-                                                            pushuint((UInt32)(7), ref sendpsz, ref sendpg);
+                                                            pushuint(7, ref sendpsz, ref sendpg);
                                                             pushdouble((yelms[yel].deleted ? -1 : ((electric.econtact)yelms[yel].elm).stat), ref sendpsz, ref sendpg);
                                                             pushdouble((yelms[yel].deleted ? 0 : ((electric.econtact)yelms[yel].elm).S[0].current), ref sendpsz, ref sendpg);
                                                             pushdouble((yelms[yel].deleted ? 0 : ((electric.econtact)yelms[yel].elm).S[0].lead_volt[0]), ref sendpsz, ref sendpg);
@@ -1705,7 +1704,7 @@ namespace SharpCircuit
                                                         case 30:
                                                         case 31:
                                                         case 32:
-                                                            pushuint((UInt32)(5), ref sendpsz, ref sendpg);
+                                                            pushuint(5, ref sendpsz, ref sendpg);
                                                             pushdouble((yelms[yel].deleted ? -1 : ((electric.econtact)yelms[yel].elm).stat), ref sendpsz, ref sendpg);
                                                             pushdouble((yelms[yel].deleted ? 0 : ((electric.econtact)yelms[yel].elm).S[0].current), ref sendpsz, ref sendpg);
                                                             pushdouble(0, ref sendpsz, ref sendpg);
@@ -1737,7 +1736,7 @@ namespace SharpCircuit
 
                                                         case 7:
                                                         case 8:
-                                                            pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                            pushuint(1, ref sendpsz, ref sendpg);
                                                             pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
                                                             int npulse = (int)yelms[yel]._params[0];
                                                             pushuint((UInt32)(1 + npulse * 3), ref sendpsz, ref sendpg);
@@ -1754,7 +1753,7 @@ namespace SharpCircuit
                                                         case 1:
                                                         case 6:
                                                         case 9:
-                                                            pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                            pushuint(1, ref sendpsz, ref sendpg);
                                                             pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
                                                             int nled = (int)yelms[yel]._params[0];
                                                             pushuint((UInt32)(2 + nled * 3), ref sendpsz, ref sendpg);
@@ -1774,9 +1773,9 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_out:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(4), ref sendpsz, ref sendpg);
+                                                    pushuint(4, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.eout)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.eout)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.eout)yelms[yel].elm).R.lead_volt[1]), ref sendpsz, ref sendpg);
@@ -1784,9 +1783,9 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_diode:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(4), ref sendpsz, ref sendpg);
+                                                    pushuint(4, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ediode)yelms[yel].elm).R.current), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ediode)yelms[yel].elm).R.lead_volt[0]), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ediode)yelms[yel].elm).R.lead_volt[1]), ref sendpsz, ref sendpg);
@@ -1795,16 +1794,16 @@ namespace SharpCircuit
                                                     break;
 
                                                 case (UInt32)yelmt.y_mot:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(2), ref sendpsz, ref sendpg);
+                                                    pushuint(2, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.emot)yelms[yel].elm).signedspeed), ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.emot)yelms[yel].elm).angle), ref sendpsz, ref sendpg);
                                                     break;
                                                 case (UInt32)yelmt.y_wire:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(3), ref sendpsz, ref sendpg);
+                                                    pushuint(3, ref sendpsz, ref sendpg);
                                                    
                                                     int r = yel;
                                                     bool replaceinvret = false;
@@ -1848,9 +1847,9 @@ namespace SharpCircuit
                                                     break;
                                                    
                                                 case (UInt32)yelmt.y_cpt:
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushuint(yelms[yel].userparam, ref sendpsz, ref sendpg);
-                                                    pushuint((UInt32)(1), ref sendpsz, ref sendpg);
+                                                    pushuint(1, ref sendpsz, ref sendpg);
                                                     pushdouble((yelms[yel].deleted ? 0 : ((electric.ecpt)yelms[yel].elm).count), ref sendpsz, ref sendpg);
                                                     break;
                                             }
@@ -2812,7 +2811,7 @@ namespace SharpCircuit
                                         }
                                         else
                                         {
-                                            futureylms = newyelms;
+                                            futureyelms = newyelms;
                                         }
                                         newyelms = null;
                                         answer((uint)yelmcmd.connectiondataanswer, 0);
@@ -2875,7 +2874,6 @@ namespace SharpCircuit
         {
             byte[] pg = new byte[4 * 8];
             uint cmdits = (UInt32)yelmcmd.iteration;
-            byte[] cmdits2 = BitConverter.GetBytes(cmdits);
 
             int cmdsits = 0;
             pushuint(cmdits, ref cmdsits, ref pg);
@@ -2899,11 +2897,10 @@ namespace SharpCircuit
                     if (length > 8)
                     {
                         length -= 8;
-                        int lenepg;
                         // The body may come after its header: the read waits until all of it is in.
                         {
                             pg = new byte[length];
-                            if ((lenepg = readpipeclient(length, length, pg)) == length)
+                            if (readpipeclient(length, length, pg) == length)
                             {
 
                                 switch ((yelmcmd)cmdid)
@@ -2971,8 +2968,8 @@ namespace SharpCircuit
             }
             zsimsetup.thisish = false;
 
-            long tpc = 0;
-            QueryPerformanceFrequency(out tpc);
+            long tickspersecond = 0;
+            QueryPerformanceFrequency(out tickspersecond);
             if (createincomingpipe() < 0)
             {
                 Environment.Exit(-1);
@@ -2996,13 +2993,13 @@ namespace SharpCircuit
 
             List<Y_ELM> futureyelms = null;
 
-            int yourtick = Environment.TickCount;
+            int lastcallercheck = Environment.TickCount;
             int tickPermode = 0;
             while (true)
             {
-                if (Environment.TickCount - yourtick > 100)
+                if (Environment.TickCount - lastcallercheck > 100)
                 {
-                    yourtick = Environment.TickCount;
+                    lastcallercheck = Environment.TickCount;
                     if (hwndcaller != UInt32.MaxValue)
                     {
                         if (!IsWindow(hwndcaller))
@@ -3483,8 +3480,8 @@ namespace SharpCircuit
                     {
                         long AT2;
                         QueryPerformanceCounter(out AT2);
-                        long dyff = AT2 - AT; AT = AT2; double DT = dyff;
-                        DT = (double)dyff / (double)tpc;
+                        long diff = AT2 - AT; AT = AT2;
+                        double DT = (double)diff / tickspersecond;
 
                         if (DT > 0)
                         {
