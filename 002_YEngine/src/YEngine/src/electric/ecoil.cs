@@ -77,7 +77,7 @@ namespace YEngine.src.electric
                     // The search starts at 1, so entry 0 is never used as the locking coil; the
                     // first element not deleted with a matching userparam is taken.
                     for (int n = 1; n < yelms.Count; n++) {
-                        if (!yelms[n].deleted && (long)yelms[n].userparam == lockingcoilnum) {
+                        if (!yelms[n].deleted && yelms[n].userparam == lockingcoilnum) {
                             lockingcoil = ((ecoil)yelms[n].elm);
                             break;
                         }
@@ -328,15 +328,15 @@ namespace YEngine.src.electric
                 _in[n].Process(e);
             }
             // Input 3 is weight 1 and input 0 weight 8: inputs 0..3 on as 1,0,1,1 give A = 11.
-            if (_in[3].stat != 0) a |= (UInt32)0x1;
-            if (_in[2].stat != 0) a |= (UInt32)0x2;
-            if (_in[1].stat != 0) a |= (UInt32)0x4;
-            if (_in[0].stat != 0) a |= (UInt32)0x8;
+            if (_in[3].stat != 0) a |= 0x1;
+            if (_in[2].stat != 0) a |= 0x2;
+            if (_in[1].stat != 0) a |= 0x4;
+            if (_in[0].stat != 0) a |= 0x8;
 
-            if (_in[7].stat != 0) b |= (UInt32)0x1;
-            if (_in[6].stat != 0) b |= (UInt32)0x2;
-            if (_in[5].stat != 0) b |= (UInt32)0x4;
-            if (_in[4].stat != 0) b |= (UInt32)0x8;
+            if (_in[7].stat != 0) b |= 0x1;
+            if (_in[6].stat != 0) b |= 0x2;
+            if (_in[5].stat != 0) b |= 0x4;
+            if (_in[4].stat != 0) b |= 0x8;
 
             if (a == b) {
                 R[1].resistance = SharpCircuit.src.hcste.REPSILON_E;

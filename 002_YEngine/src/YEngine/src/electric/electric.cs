@@ -250,27 +250,27 @@ namespace YEngine.src.electric {
                 case 1://OR2_E
                 case 7://OR3_E
                     {
-                        bool and = false;
-                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { and = true; } }
-                        _out[0].maxVoltage = and ? 24 : 0;
+                        bool any = false;
+                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { any = true; } }
+                        _out[0].maxVoltage = any ? 24 : 0;
                     }
                     break;
                 case 13://XOR3_E
                 case 12://XOR2_E
                     {
-                        bool and = false;
+                        bool odd = false;
                         // Each active input flips the result, so the output is 24 V when an odd
                         // number of inputs are on.
-                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { and = !and; } }
-                        _out[0].maxVoltage = and ? 24 : 0;
+                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { odd = !odd; } }
+                        _out[0].maxVoltage = odd ? 24 : 0;
                     }
                     break;
                 case 5://NOR2_E
                 case 11://NOR3_E
                     {
-                        bool and = false;
-                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { and = true; } }
-                        _out[0].maxVoltage = and ? 0 : 24;
+                        bool any = false;
+                        for (int i = 0; i < nin; i++) { if (_in[i].stat == 1) { any = true; } }
+                        _out[0].maxVoltage = any ? 0 : 24;
                     }
                     break;
                 default:
@@ -592,10 +592,10 @@ namespace YEngine.src.electric {
                             // The largest peak of the three phases sets the speed. Example:
                             // seuilmini 2, seuil 10, peak 7 gives (7-2)/10 = 0.5. Any result above
                             // 1 is clamped to 1.
-                            double speed1 = Math.Max(Math.Max(max0, max1), max2);
-                            if (speed1 > seuilmini)
+                            double peak = Math.Max(Math.Max(max0, max1), max2);
+                            if (peak > seuilmini)
                             {
-                                speed = (speed1 - seuilmini) / seuil;
+                                speed = (peak - seuilmini) / seuil;
                                 if (speed > 1) { speed = 1; }
                                 // Direction comes from the sector index moving up or down around the
                                 // six sectors. If the sector did not change, the previous direction is kept.
@@ -691,10 +691,10 @@ namespace YEngine.src.electric {
 
                             }
 
-                            double speed1 = Math.Max(Math.Max(max0, max1), max2);
-                            if (speed1 > seuilmini)
+                            double peak = Math.Max(Math.Max(max0, max1), max2);
+                            if (peak > seuilmini)
                             {
-                                speed = (speed1 - seuilmini) / seuil;
+                                speed = (peak - seuilmini) / seuil;
                                 if (speed > 1) { speed = 1; }
                                 if (posrotor == (lastposrotor + 1) % 6) { sens = 1; }
                                 if (posrotor == (lastposrotor + 5) % 6) { sens = -1; }
@@ -921,10 +921,9 @@ namespace YEngine.src.electric {
                 case 7://TOFF_E
                 case 8://TOFFS_E
                     {
-                        double ux = filterelec;
                         // Power scaled by 1000 and capped at 255. Example: 0.1 W gives 100, and
                         // 0.3 W gives 255.
-                        stat = ux * 1000;
+                        stat = filterelec * 1000;
                         if (stat > 255) { stat = 255; }
                     }
                     break;

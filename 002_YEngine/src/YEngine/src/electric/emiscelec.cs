@@ -20,9 +20,9 @@ namespace YEngine.src.electric
         public ACVoltageSource ACV;
         public DCVoltageSource DCV;
         public Resistor InverterInput;
-        public ACVoltageSource InverterOuputU;
-        public ACVoltageSource InverterOuputV;
-        public ACVoltageSource InverterOuputW;
+        public ACVoltageSource InverterOutputU;
+        public ACVoltageSource InverterOutputV;
+        public ACVoltageSource InverterOutputW;
 
         public Resistor[] R;
         public SwitchSPST[] S;
@@ -39,7 +39,7 @@ namespace YEngine.src.electric
         /// Counts consecutive Process calls that saw an overcurrent on a model 9 contact; it is set
         /// to -2 after a trip so the next trip needs more hits.
         /// </summary>
-        public int shortcutcount;
+        public int shortcircuitcount;
 
         public double transfratio;
 
@@ -57,7 +57,7 @@ namespace YEngine.src.electric
         /// Upper bound for the input-side resistance of the rectifier, transformer and inverter; it
         /// is also the value they fall back to when idle.
         /// </summary>
-        public double minprir = 10000;
+        public double maxprimaryr = 10000;
         /// <summary>
         /// Contact counts for models 0, 1 and 7 to 9 are clamped to 1..maxcontacts; a count of 0
         /// becomes 1 and 500 becomes 128.
@@ -146,30 +146,30 @@ namespace YEngine.src.electric
                         ACV.maxVoltage = 0;
                         R = new Resistor[1];
                         R[0] = sim.Create<Resistor>();
-                        R[0].resistance = minprir;
+                        R[0].resistance = maxprimaryr;
                     }
                     break;
                 case 10:
                     measure = new List<double>();
-                    InverterOuputU = sim.Create<ACVoltageSource>();
-                    InverterOuputV = sim.Create<ACVoltageSource>();
-                    InverterOuputW = sim.Create<ACVoltageSource>();
+                    InverterOutputU = sim.Create<ACVoltageSource>();
+                    InverterOutputV = sim.Create<ACVoltageSource>();
+                    InverterOutputW = sim.Create<ACVoltageSource>();
                     // Three 380 V, 5 Hz sources 120 degrees apart; Process switches their
                     // amplitude between this value and 0.
-                    InverterOuputU.maxVoltage = 380;
-                    InverterOuputU.frequency = 5;
-                    InverterOuputU.phaseShift = 0;
-                    InverterOuputV.maxVoltage = 380;
-                    InverterOuputV.frequency = 5;
-                    InverterOuputV.phaseShift = 120;
-                    InverterOuputW.maxVoltage = 380;
-                    InverterOuputW.frequency = 5;
-                    InverterOuputW.phaseShift = 240;
+                    InverterOutputU.maxVoltage = 380;
+                    InverterOutputU.frequency = 5;
+                    InverterOutputU.phaseShift = 0;
+                    InverterOutputV.maxVoltage = 380;
+                    InverterOutputV.frequency = 5;
+                    InverterOutputV.phaseShift = 120;
+                    InverterOutputW.maxVoltage = 380;
+                    InverterOutputW.frequency = 5;
+                    InverterOutputW.phaseShift = 240;
                     InverterInput = sim.Create<Resistor>();
-                    InverterInput.resistance = minprir;
-                    sim.Connect(InverterOuputU.leadPos, sim.Create<Ground>().leadIn);
-                    sim.Connect(InverterOuputV.leadPos, sim.Create<Ground>().leadIn);
-                    sim.Connect(InverterOuputW.leadPos, sim.Create<Ground>().leadIn);
+                    InverterInput.resistance = maxprimaryr;
+                    sim.Connect(InverterOutputU.leadPos, sim.Create<Ground>().leadIn);
+                    sim.Connect(InverterOutputV.leadPos, sim.Create<Ground>().leadIn);
+                    sim.Connect(InverterOutputW.leadPos, sim.Create<Ground>().leadIn);
                     break;
                 case 3:
                     // rlegacy is a static 0, so this path uses a primary resistor and a controlled
@@ -192,7 +192,7 @@ namespace YEngine.src.electric
                     {
                         R = new Resistor[1];
                         R[0] = sim.Create<Resistor>();
-                        R[0].resistance = minprir;
+                        R[0].resistance = maxprimaryr;
                         measure = new List<double>();
                         DCV = sim.Create<DCVoltageSource>();
                         sim.Connect(DCV.leadPos, sim.Create<Ground>().leadIn);
@@ -244,7 +244,7 @@ namespace YEngine.src.electric
                         S[i].setPosition(0);
                     }
                     stat = 1;
-                    shortcutcount = 0;
+                    shortcircuitcount = 0;
                     break;
             }
         }
@@ -332,11 +332,11 @@ namespace YEngine.src.electric
                         case 1:
                             return InverterInput.lead1;
                         case 2:
-                            return InverterOuputU.leadNeg;
+                            return InverterOutputU.leadNeg;
                         case 3:
-                            return InverterOuputV.leadNeg;
+                            return InverterOutputV.leadNeg;
                         case 4:
-                            return InverterOuputW.leadNeg;
+                            return InverterOutputW.leadNeg;
                     }
                     break;
                 case 0:
@@ -521,10 +521,10 @@ namespace YEngine.src.electric
                             // The post-increment trips on the third consecutive call with a short,
                             // starting from 0. Setting the count to -2 afterwards means five more
                             // are needed before the next trip.
-                            if(shortcutcount++ >= 2)
+                            if(shortcircuitcount++ >= 2)
                             {
                                 stat = 0;
-                                shortcutcount = -2;
+                                shortcircuitcount = -2;
                             }
                             break;
                         }
@@ -533,7 +533,7 @@ namespace YEngine.src.electric
                     // shorts trip.
                     if (i == ncontacts)
                     {
-                        shortcutcount = 0;
+                        shortcircuitcount = 0;
                     }
                     break;
                 case 0:
@@ -598,7 +598,7 @@ namespace YEngine.src.electric
                             {
                                 electricstat = 0;
                                 DCV.maxVoltage = 0;
-                                R[0].resistance = minprir;
+                                R[0].resistance = maxprimaryr;
                             }
                         }
                         double cr = Math.Abs(DCV.current);
@@ -606,9 +606,9 @@ namespace YEngine.src.electric
                         {
                             double vr = Math.Abs(R[0].getVoltageDelta());
                             // The primary resistance moves a third of the way toward the load's
-                            // apparent resistance (v/i), capped at minprir. Example: R = 10000 and
+                            // apparent resistance (v/i), capped at maxprimaryr. Example: R = 10000 and
                             // v/i = 100 give 6700.
-                            R[0].resistance = (R[0].resistance * 2 + Math.Min(minprir, vr / cr)) / 3;
+                            R[0].resistance = (R[0].resistance * 2 + Math.Min(maxprimaryr, vr / cr)) / 3;
                         }
                     }
                     break;
@@ -663,8 +663,8 @@ namespace YEngine.src.electric
                             if (electricstat == 0)
                             {
                                 ACV.maxVoltage = 0;
-                                R[0].resistance = minprir;
-                                // While off, the early return leaves the primary at minprir and
+                                R[0].resistance = maxprimaryr;
+                                // While off, the early return leaves the primary at maxprimaryr and
                                 // skips the load matching below.
                                 return;
                             }
@@ -673,8 +673,8 @@ namespace YEngine.src.electric
                             {
                                 double vr = Math.Abs(R[0].getVoltageDelta());
                                 // The primary takes the reflected load, v divided by the secondary
-                                // current times the ratio, capped at minprir.
-                                R[0].resistance = Math.Min(minprir, vr / cr);
+                                // current times the ratio, capped at maxprimaryr.
+                                R[0].resistance = Math.Min(maxprimaryr, vr / cr);
                             }
                         }
                     }
@@ -690,27 +690,19 @@ namespace YEngine.src.electric
                         {
                             if (filterelec > 0.05)
                             {
-                                InverterOuputU.maxVoltage = 380;
-                                InverterOuputV.maxVoltage = 380;
-                                InverterOuputW.maxVoltage = 380;
+                                InverterOutputU.maxVoltage = 380;
+                                InverterOutputV.maxVoltage = 380;
+                                InverterOutputW.maxVoltage = 380;
                                 electricstat = 1;
                             }
                         }
                         else
                         {
-                            if (measure.Count == 20)
-                            {
-                                double mx = 0;
-                                for (int i = 0; i < 20; i++)
-                                {
-                                    mx += Math.Abs(measure[i]);
-                                }
-                            }
                             if (filterelec < 0.02)
                             {
-                                InverterOuputU.maxVoltage = 0;
-                                InverterOuputV.maxVoltage = 0;
-                                InverterOuputW.maxVoltage = 0;
+                                InverterOutputU.maxVoltage = 0;
+                                InverterOutputV.maxVoltage = 0;
+                                InverterOutputW.maxVoltage = 0;
                                 electricstat = 0;
                             }
                         }
@@ -721,10 +713,10 @@ namespace YEngine.src.electric
                         {
                             if (electricstat == 0)
                             {
-                                InverterOuputU.maxVoltage = 0;
-                                InverterOuputV.maxVoltage = 0;
-                                InverterOuputW.maxVoltage = 0;
-                                InverterInput.resistance = minprir;
+                                InverterOutputU.maxVoltage = 0;
+                                InverterOutputV.maxVoltage = 0;
+                                InverterOutputW.maxVoltage = 0;
+                                InverterInput.resistance = maxprimaryr;
                                 return;
                             }
                         }

@@ -78,8 +78,7 @@ namespace YEngine.src.electric
             double[] d1 = R[0].getpersistentdata();
             d = d.Concat(d1).ToArray();
             double[] d2 = R[1].getpersistentdata();
-            double[] d3 = d.Concat(d2).ToArray();
-            return d3;
+            return d.Concat(d2).ToArray();
         }
 
         public void setpersistentdata(double[] P)
