@@ -45,28 +45,28 @@ class hsource{
         R.resistance=hcste.REPSILON;
     }
 
-    public int getpersistendaralength(){
-        return 3+S.getpersistendaralength()+R.getpersistendaralength()+SR.getpersistendaralength();
+    public int getpersistentdatalength(){
+        return 3+S.getpersistentdatalength()+R.getpersistentdatalength()+SR.getpersistentdatalength();
     }
     public double[] getpersistentdata(){
         var L1 = new double[]{flux,maxpression,fluxmax};
         var L2 = S.getpersistentdata();
         var L3 = R.getpersistentdata();
         var L4 = SR.getpersistentdata();
-        // This order must match setpersistentdata and getpersistendaralength: the 3 own values,
+        // This order must match setpersistentdata and getpersistentdatalength: the 3 own values,
         // then S, R and SR.
         return L1.Concat(L2.Concat(L3.Concat(L4))).ToArray();
     }
     public void setpersistentdata(double[] P){
         flux = P[0];
         var pos = 3;
-        var leng = S.getpersistendaralength();
+        var leng = S.getpersistentdatalength();
         S.setpersistentdata(P.Skip(pos).Take(leng).ToArray());
         pos+=leng;
-        leng = R.getpersistendaralength();
+        leng = R.getpersistentdatalength();
         R.setpersistentdata(P.Skip(pos).Take(leng).ToArray());
         pos+=leng;
-        leng = SR.getpersistendaralength();
+        leng = SR.getpersistentdatalength();
         SR.setpersistentdata(P.Skip(pos).Take(leng).ToArray());
         // Only P[0] and the component blocks are read. The source always restarts at full flow
         // fluxmax, whatever flux was saved.

@@ -22,7 +22,7 @@ namespace SharpCircuit
         public double getCurrent() { return current; }
         public double getVoltageDelta() { return lead_volt[0] - lead_volt[1]; }
 
-        public int getpersistendaralength() { return getpersistentdata().Length; }
+        public int getpersistentdatalength() { return getpersistentdata().Length; }
         public virtual double[] getpersistentdata() { return new double[0]; }
         public virtual void setpersistentdata(double[] P) { }
 

@@ -422,8 +422,8 @@ namespace YEngine.Tests
             transfer2.setpersistentdata(transfer.getpersistentdata());
             Assert.Equal(2u, counter2.dyncounter);
             Assert.Equal(2, transfer2.stat);
-            Assert.Equal(single.getpersistendaralength(), single.getpersistentdata().Length);
-            Assert.Equal(gate.getpersistendaralength(), gate.getpersistentdata().Length);
+            Assert.Equal(single.getpersistentdatalength(), single.getpersistentdata().Length);
+            Assert.Equal(gate.getpersistentdatalength(), gate.getpersistentdata().Length);
         }
 
         [Fact]

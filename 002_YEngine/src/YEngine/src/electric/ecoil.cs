@@ -249,13 +249,13 @@ namespace YEngine.src.electric
             }
         }
 
-        public int getpersistendaralength() {
-            return 7 + R.getpersistendaralength();
+        public int getpersistentdatalength() {
+            return 7 + R.getpersistentdatalength();
         }
 
         /// <summary>
         /// Saved layout: stat, onduring, offduring, electricstat, logicstat, lastlogicstat,
-        /// dyncounter, then R; this must match getpersistendaralength's 7.
+        /// dyncounter, then R; this must match getpersistentdatalength's 7.
         /// </summary>
         public double[] getpersistentdata() {
             double[] a = new double[] { stat, onduring, offduring, electricstat, logicstat, lastlogicstat, dyncounter };
@@ -272,7 +272,7 @@ namespace YEngine.src.electric
             lastlogicstat = (int)P[5];
             dyncounter = (uint)P[6];
             int start = 7;
-            int len = R.getpersistendaralength();
+            int len = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(start).Take(len).ToArray());
             // settime marks the restore moment for the 0.1 release hold in Process.
             settime = Program.ges;
@@ -405,8 +405,8 @@ namespace YEngine.src.electric
 
         }
 
-        public int getpersistendaralength() {
-            return 1 + R.getpersistendaralength();
+        public int getpersistentdatalength() {
+            return 1 + R.getpersistentdatalength();
         }
 
         public double[] getpersistentdata() {
@@ -418,7 +418,7 @@ namespace YEngine.src.electric
         public void setpersistentdata(double[] P) {
             stat = (int)P[0];
             int start = 1;
-            int len = R.getpersistendaralength();
+            int len = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(start).Take(len).ToArray());
         }
 
@@ -667,10 +667,10 @@ namespace YEngine.src.electric
 
         }
 
-        public int getpersistendaralength() {
+        public int getpersistentdatalength() {
             // Assumes every switch has the same persisted length as S[0]; the layout is stat,
             // onduring, offduring, then each switch's data in order.
-            return 3 + (int)ncontacts * S[0].getpersistendaralength();
+            return 3 + (int)ncontacts * S[0].getpersistentdatalength();
         }
 
         public double[] getpersistentdata() {
@@ -693,7 +693,7 @@ namespace YEngine.src.electric
             // Each switch reads its slice right after the previous one; start moves forward by
             // len, so the order must match getpersistentdata.
             for (int n = 0; n < ncontacts; n++) {
-                int len = S[0].getpersistendaralength();
+                int len = S[0].getpersistentdatalength();
                 S[n].setpersistentdata(P.Skip(start).Take(len).ToArray());
                 start += len;
             }

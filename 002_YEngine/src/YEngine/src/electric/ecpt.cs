@@ -228,29 +228,29 @@ namespace YEngine.src.electric
         /// Must match the layout written by getpersistentdata: 2 header values for model 0, 3 for
         /// the others, then each pin's own data.
         /// </summary>
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             if (model == 0)
             {
                 return (
                     // model 0
                     2 +
-                    r0.getpersistendaralength() +
-                    clk.getpersistendaralength() +
-                    outA.getpersistendaralength() +
-                    outB.getpersistendaralength() +
-                    outC.getpersistendaralength() +
-                    outD.getpersistendaralength()
+                    r0.getpersistentdatalength() +
+                    clk.getpersistentdatalength() +
+                    outA.getpersistentdatalength() +
+                    outB.getpersistentdatalength() +
+                    outC.getpersistentdatalength() +
+                    outD.getpersistentdatalength()
                     );
             }
             int siz = (
                     // model (1,2,3,4)
                     3 +
-                    pulse.getpersistendaralength() +
-                    reset.getpersistendaralength() +
-                    outtrue.getpersistendaralength()
+                    pulse.getpersistentdatalength() +
+                    reset.getpersistentdatalength() +
+                    outtrue.getpersistentdatalength()
             );
-            if (model == 3 || model == 4) siz += outfalse.getpersistendaralength();
+            if (model == 3 || model == 4) siz += outfalse.getpersistentdatalength();
             return siz;
         }
 
@@ -327,22 +327,22 @@ namespace YEngine.src.electric
                 count = (uint)P[0];
                 lastclkstat = (int)P[1];
                 a = 2;
-                int s = r0.getpersistendaralength();
+                int s = r0.getpersistentdatalength();
                 r0.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
-                s = clk.getpersistendaralength();
+                s = clk.getpersistentdatalength();
                 clk.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
-                s = outA.getpersistendaralength();
+                s = outA.getpersistentdatalength();
                 outA.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
-                s = outB.getpersistendaralength();
+                s = outB.getpersistentdatalength();
                 outB.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
-                s = outC.getpersistendaralength();
+                s = outC.getpersistentdatalength();
                 outC.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
-                s = outD.getpersistendaralength();
+                s = outD.getpersistentdatalength();
                 outD.setpersistentdata(P.Skip(a).Take(s).ToArray());
                 a += s;
                 return;
@@ -353,21 +353,21 @@ namespace YEngine.src.electric
             pulse.stat = (int)P[2];
 
             a = 3;
-            b = reset.getpersistendaralength();
+            b = reset.getpersistentdatalength();
             reset.setpersistentdata(P.Skip(a).Take(b).ToArray());
             a += b;
 
-            b = pulse.getpersistendaralength();
+            b = pulse.getpersistentdatalength();
             pulse.setpersistentdata(P.Skip(a).Take(b).ToArray());
             a += b;
 
-            b = outtrue.getpersistendaralength();
+            b = outtrue.getpersistentdatalength();
             outtrue.setpersistentdata(P.Skip(a).Take(b).ToArray());
             a += b;
 
             if (model == 3 || model == 4)
             {
-                b = outfalse.getpersistendaralength();
+                b = outfalse.getpersistentdatalength();
                 outfalse.setpersistentdata(P.Skip(a).Take(b).ToArray());
             }
         }

@@ -97,20 +97,20 @@ namespace YEngine.src.electric
 			return null;
 		}
 
-		public int getpersistendaralength()
+		public int getpersistentdatalength()
 		{
 			// The leading 1 holds stat, which is saved for every model even where it is not used.
 			int s = 1;
 			if(model==0 || model==1)
 			{
-                s += R[0].getpersistendaralength();
-                s += R[1].getpersistendaralength();
+                s += R[0].getpersistentdatalength();
+                s += R[1].getpersistentdatalength();
             }
 			if(model==8 || model==9)
 			{
-				s += _in[0].getpersistendaralength();
-				s += _in[1].getpersistendaralength();
-				s += dcv.getpersistendaralength();
+				s += _in[0].getpersistentdatalength();
+				s += _in[1].getpersistentdatalength();
+				s += dcv.getpersistentdatalength();
 			}
 			return s;
 		}
@@ -146,22 +146,22 @@ namespace YEngine.src.electric
             int b;
             if(model==0 || model==1)
             {
-                b = R[0].getpersistendaralength();
+                b = R[0].getpersistentdatalength();
                 R[0].setpersistentdata(P.Skip(a).Take(b).ToArray()); // get resistance value
                 a += b;
-                b = R[1].getpersistendaralength();
+                b = R[1].getpersistentdatalength();
                 R[1].setpersistentdata(P.Skip(a).Take(b).ToArray()); // get resistance value
                 return;
             }
             if(model==8 || model==9)
             {
-                b = _in[0].getpersistendaralength();
+                b = _in[0].getpersistentdatalength();
                 _in[0].setpersistentdata(P.Skip(a).Take(b).ToArray()); // get input 0
                 a += b;
-                b = _in[1].getpersistendaralength();
+                b = _in[1].getpersistentdatalength();
                 _in[1].setpersistentdata(P.Skip(a).Take(b).ToArray()); // get input 1
                 a += b;
-                b = dcv.getpersistendaralength();
+                b = dcv.getpersistentdatalength();
                 dcv.setpersistentdata(P.Skip(a).Take(b).ToArray()); // get master voltage source
                 return;
             }

@@ -218,12 +218,12 @@ namespace YEngine.src.electric
             }
         }//fin fonction Process()
 
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {   
             // The 2 header values are stat1 and lastclockstat.
             int s = 2;
-            for(int i=0; i<nin; i++) s += _in[i].getpersistendaralength();
-            for(int i=0; i<nout; i++) s += _out[i].getpersistendaralength();
+            for(int i=0; i<nin; i++) s += _in[i].getpersistentdatalength();
+            for(int i=0; i<nout; i++) s += _out[i].getpersistentdatalength();
             return s;
         }
 
@@ -246,13 +246,13 @@ namespace YEngine.src.electric
             int s;
             for(int i=0; i<nin; i++)
             {
-                s = _in[i].getpersistendaralength();
+                s = _in[i].getpersistentdatalength();
                 _in[i].setpersistentdata(P.Skip(a).Take(s).ToArray()); // get input state
                 a += s;
             }
             for(int i=0; i<nout; i++ )
             {
-                s = _out[i].getpersistendaralength();
+                s = _out[i].getpersistentdatalength();
                 _out[i].setpersistentdata(P.Skip(a).Take(s).ToArray()); // get output state
                 a += s;
             }

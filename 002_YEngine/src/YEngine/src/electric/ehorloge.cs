@@ -68,11 +68,11 @@ namespace YEngine.src.electric
             return _out.leadNeg;
         }
 
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             return (
                     2 +                             // model 0/1
-                    _out.getpersistendaralength()
+                    _out.getpersistentdatalength()
                    );
         }
 
@@ -98,7 +98,7 @@ namespace YEngine.src.electric
             int a = 2;
             mpos = (int)P[0];
             lastgtime = P[1];
-            int s = _out.getpersistendaralength();
+            int s = _out.getpersistentdatalength();
             _out.setpersistentdata(P.Skip(a).Take(s).ToArray()); // get voltage source
             a += s;
         }

@@ -61,9 +61,9 @@ namespace YEngine.src.electric {
         /// Must match the number of values getpersistentdata writes: four own fields, then the
         /// resistor's data.
         /// </summary>
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
-            return 4 + R.getpersistendaralength();
+            return 4 + R.getpersistentdatalength();
 
         }
         public double[] getpersistentdata()
@@ -82,7 +82,7 @@ namespace YEngine.src.electric {
             lastelectricstat = (int)P[2];
             filterelec = P[3];
             int k = 4;
-            int n = R.getpersistendaralength();
+            int n = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(k).Take(n).ToArray());
         }
     }
@@ -278,12 +278,12 @@ namespace YEngine.src.electric {
             }
         }
 
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             int n = 0;
 
-            for (int i = 0; i < nin; i++) { n = n + _in[i].getpersistendaralength(); }
-            for (int i = 0; i < nout; i++) { n = n + _out[i].getpersistendaralength(); }
+            for (int i = 0; i < nin; i++) { n = n + _in[i].getpersistentdatalength(); }
+            for (int i = 0; i < nout; i++) { n = n + _out[i].getpersistentdatalength(); }
 
             return n;
         }
@@ -306,13 +306,13 @@ namespace YEngine.src.electric {
 
             for (int i = 0; i < nin; i++)
             {
-                n = _in[i].getpersistendaralength();
+                n = _in[i].getpersistentdatalength();
                 _in[i].setpersistentdata(P.Skip(p).Take(n).ToArray()); p = p + n;
             }
 
             for (int i = 0; i < nout; i++)
             {
-                n = _out[i].getpersistendaralength();
+                n = _out[i].getpersistentdatalength();
                 _out[i].setpersistentdata(P.Skip(p).Take(n).ToArray()); p = p + n;
             }
         }
@@ -786,10 +786,10 @@ namespace YEngine.src.electric {
         /// Only sens, speed, angle and the first resistor are saved. The other fields restart from
         /// their current values after a restore.
         /// </summary>
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
 
-            return 3 + R[0].getpersistendaralength();
+            return 3 + R[0].getpersistentdatalength();
             
         }
         public double[] getpersistentdata()
@@ -807,7 +807,7 @@ namespace YEngine.src.electric {
             speed = P[1];
             angle = P[2];
             int k = 3;
-            int n = R[0].getpersistendaralength();
+            int n = R[0].getpersistentdatalength();
             R[0].setpersistentdata(P.Skip(k).Take(n).ToArray());
         }
 
@@ -976,9 +976,9 @@ namespace YEngine.src.electric {
         /// One value, stat, followed by the resistor data. setpersistentdata reads them back in
         /// that order.
         /// </summary>
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
-            return (1 + R.getpersistendaralength());
+            return (1 + R.getpersistentdatalength());
         }
         public double[] getpersistentdata()
         {
@@ -988,7 +988,7 @@ namespace YEngine.src.electric {
         {
             stat = P[0];
             int k = 1;
-            int n = R.getpersistendaralength();
+            int n = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(k).Take(n).ToArray());
         }
     }

@@ -765,18 +765,18 @@ namespace YEngine.src.electric
         /// Saved layout for the switch models: stat, then each contact's data in order. Other
         /// models save nothing.
         /// </summary>
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             switch (model)
             {
                 case 0:
                 case 1:
-                    return 1 + (int)ncontacts * S[0].getpersistendaralength();
+                    return 1 + (int)ncontacts * S[0].getpersistentdatalength();
                 case 6:
                 case 7:
                 case 8:
                 case 9:
-                    return 1 + (int)ncontacts * S[0].getpersistendaralength();
+                    return 1 + (int)ncontacts * S[0].getpersistentdatalength();
 
             }
             return 0;
@@ -819,7 +819,7 @@ namespace YEngine.src.electric
                     int n1;
                     for (uint i = 0; i < ncontacts; i++)
                     {
-                        n1 = S[i].getpersistendaralength();
+                        n1 = S[i].getpersistentdatalength();
                         S[i].setpersistentdata(P.Skip(n).Take(n1).ToArray());
                         n += n1;
                     }

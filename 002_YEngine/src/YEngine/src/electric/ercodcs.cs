@@ -41,7 +41,7 @@ namespace YEngine.src.electric
             return _out[pos].leadNeg;
         }
 
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             return 1;
         }

@@ -64,11 +64,11 @@ namespace YEngine.src.electric
             return;
         }
 
-        public int getpersistendaralength()
+        public int getpersistentdatalength()
         {
             // The layout is stat, then R[0]'s data, then R[1]'s; setpersistentdata reads it in the
             // same order.
-            return 1 + R[0].getpersistendaralength() + R[1].getpersistendaralength();
+            return 1 + R[0].getpersistentdatalength() + R[1].getpersistentdatalength();
         }
 
         public double[] getpersistentdata()
@@ -86,10 +86,10 @@ namespace YEngine.src.electric
             stat = (int)P[0];
             int n = 1;
             int n1;
-            n1 = R[0].getpersistendaralength();
+            n1 = R[0].getpersistentdatalength();
             R[0].setpersistentdata(P.Skip(n).Take(n1).ToArray());
             n += n1;
-            n1 = R[1].getpersistendaralength();
+            n1 = R[1].getpersistentdatalength();
             R[1].setpersistentdata(P.Skip(n).Take(n1).ToArray());
             n += n1;
         }

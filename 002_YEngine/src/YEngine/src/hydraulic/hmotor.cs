@@ -42,8 +42,8 @@ namespace YEngine.src.hydraulic{
                 rspeed=0;
             }
         }
-        public int getpersistendaralength(){
-            return 3+R.getpersistendaralength();
+        public int getpersistentdatalength(){
+            return 3+R.getpersistentdatalength();
         }
         public double[] getpersistentdata(){
             // Layout is rspeed, resistance, flux, then R's data, and setpersistentdata reads the
@@ -57,7 +57,7 @@ namespace YEngine.src.hydraulic{
             resistance = P[1];
             flux = P[2];
             var pos = 3;
-            var size = R.getpersistendaralength();
+            var size = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(pos).Take(size).ToArray());
         }
     }

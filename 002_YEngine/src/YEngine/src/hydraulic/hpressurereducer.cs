@@ -175,16 +175,16 @@ namespace YEngine.src.hydraulic{
             var L1 = R.getpersistentdata();
             return L0.Concat(L1).ToArray();
         }
-        public int getpersistendaralength(){
-            return 2+R.getpersistendaralength();
+        public int getpersistentdatalength(){
+            return 2+R.getpersistentdatalength();
         }
         public void setpersistentdata(double[] P){
             R.resistance = P[0];
             elecdrive = P[1];
             var pos = 2;
-            var leng = R.getpersistendaralength();
+            var leng = R.getpersistentdatalength();
             R.setpersistentdata(P.Skip(pos).Take(leng).ToArray());
-            pos+=R.getpersistendaralength();
+            pos+=R.getpersistentdatalength();
         }
         public void Processwpid(double es){
             switch(model){

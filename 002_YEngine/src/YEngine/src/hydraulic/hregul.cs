@@ -422,8 +422,8 @@ namespace YEngine.src.hydraulic
         /// Saved layout: setupval first, then R's own data; the three persistence methods must keep
         /// this order.
         /// </summary>
-        public int getpersistendaralength() {
-            return 1 + R.getpersistendaralength();
+        public int getpersistentdatalength() {
+            return 1 + R.getpersistentdatalength();
         }
 
         public double[] getpersistentdata() {
@@ -434,7 +434,7 @@ namespace YEngine.src.hydraulic
 
         public void setpersistentdata(double[] P) {
             int start = 1;
-            int len = R.getpersistendaralength();
+            int len = R.getpersistentdatalength();
             // setupval at index 0 is skipped on restore, so the constructor's value is kept; only
             // R's state is reloaded.
             R.setpersistentdata(P.Skip(start).Take(len).ToArray());

@@ -53,8 +53,8 @@ namespace YEngine.src.hydraulique{
                 laststat=stat;
             }
         }
-        public int getpersistendaralength(){
-            return 1+R[0].getpersistendaralength();
+        public int getpersistentdatalength(){
+            return 1+R[0].getpersistentdatalength();
         }
         public double[] getpersistentdata(){
             // Layout is stat stored as a double, then R[0]'s data; setpersistentdata truncates
@@ -70,7 +70,7 @@ namespace YEngine.src.hydraulique{
             stat = (int)P[0];
             var pos = 1;
             for(int i = 0;i < 1;i++){
-                var leng = R[0].getpersistendaralength();
+                var leng = R[0].getpersistentdatalength();
                 R[i].setpersistentdata(P.Skip(pos).Take(leng).ToArray());
                 pos+=leng;
             }
