@@ -3,7 +3,7 @@ using Obi;
 
 	
 	/**
-	 * This script makes its object follow the center of mass of an actor.
+	 * This script makes its object follow the center of com of an actor.
 	 */
 	public class ActorCOMTransform : MonoBehaviour
 	{
@@ -14,9 +14,9 @@ using Obi;
 		{
 			if (actor != null && actor.isLoaded){
 
-				Vector3 mass;
-				actor.GetMass(out mass);
-				transform.position = actor.solver.transform.TransformPoint(mass) + offset;
+				Vector3 com;
+				actor.GetMass(out com);
+				transform.position = actor.solver.transform.TransformPoint(com) + offset;
 			}
 		}
 

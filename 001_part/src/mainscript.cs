@@ -142,43 +142,43 @@ public class mainscript : MonoBehaviour
 				bb = BitConverter.GetBytes(0.1f);
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
-				System.Collections.Generic.List<Vector3> k1 = new System.Collections.Generic.List<Vector3>();
-				k1.Add(new Vector3(1f, 1f, 1f));
-				k1.Add(new Vector3(2f, 1f, 1f));
+				System.Collections.Generic.List<Vector3> testpoints = new System.Collections.Generic.List<Vector3>();
+				testpoints.Add(new Vector3(1f, 1f, 1f));
+				testpoints.Add(new Vector3(2f, 1f, 1f));
 
-				k1.Add(new Vector3(2f, 2f, 1f));
-				k1.Add(new Vector3(2f, 2f, 2f));
+				testpoints.Add(new Vector3(2f, 2f, 1f));
+				testpoints.Add(new Vector3(2f, 2f, 2f));
 
-				k1.Add(new Vector3(2f, 3f, 2f));
-				k1.Add(new Vector3(2f, 3f, 3f));
+				testpoints.Add(new Vector3(2f, 3f, 2f));
+				testpoints.Add(new Vector3(2f, 3f, 3f));
 
-				k1.Add(new Vector3(3f, 3f, 3f));
-				k1.Add(new Vector3(3f, 3f, 4f));
+				testpoints.Add(new Vector3(3f, 3f, 3f));
+				testpoints.Add(new Vector3(3f, 3f, 4f));
 
-				k1.Add(new Vector3(3f, 4f, 4f));
-				k1.Add(new Vector3(4f, 4f, 4f));
+				testpoints.Add(new Vector3(3f, 4f, 4f));
+				testpoints.Add(new Vector3(4f, 4f, 4f));
 
-				k1.Add(new Vector3(4f, 4f, 14f));
-				k1.Add(new Vector3(4f, 24f, 14f));
+				testpoints.Add(new Vector3(4f, 4f, 14f));
+				testpoints.Add(new Vector3(4f, 24f, 14f));
 
-				bb = BitConverter.GetBytes((uint)k1.Count);
+				bb = BitConverter.GetBytes((uint)testpoints.Count);
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
-				for (int i = 0; i < k1.Count; i++)
+				for (int i = 0; i < testpoints.Count; i++)
 				{
-					bb = BitConverter.GetBytes(k1[i].x);
+					bb = BitConverter.GetBytes(testpoints[i].x);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-					bb = BitConverter.GetBytes(k1[i].y);
+					bb = BitConverter.GetBytes(testpoints[i].y);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-					bb = BitConverter.GetBytes(k1[i].z);
+					bb = BitConverter.GetBytes(testpoints[i].z);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 				}
 
 				writepipeclient((uint)p, b);
 				starttime = Environment.TickCount;
 			}
-			int lll=leninpipeclient();
-			if (lll >= 4)
+			int avail=leninpipeclient();
+			if (avail >= 4)
 			{
 				byte[] b = new byte[4];
 				readpipeclient(4, 4, b);
@@ -188,8 +188,8 @@ public class mainscript : MonoBehaviour
 				if (magic == 0x13121110)
 				{
 					UnityEngine.Debug.LogError(Environment.TickCount - starttime);
-					b = new byte[lll - 4];
-					readpipeclient((uint)lll - 4, (uint)lll - 4, b);
+					b = new byte[avail - 4];
+					readpipeclient((uint)avail - 4, (uint)avail - 4, b);
 					//the mesh for testpurposes
 				}
 			}
@@ -209,7 +209,7 @@ public class mainscript : MonoBehaviour
 		// step so the spline has had time to rebuild its children.
 		if (pleasesendmeshes == 1)
 		{
-			uint len2 = 12;
+			uint msglen = 12;
 			int n = meshparent.transform.childCount;
 			// With no children the flag stays set, so the send is tried again on every fixed step.
 			if (n > 0)
@@ -224,15 +224,15 @@ public class mainscript : MonoBehaviour
 						// Each mesh adds two uint counts, 12 bytes per vertex and 4 bytes per
 						// index. For example, 10 vertices and 24 indices come to 8 + 120 + 96 =
 						// 224 bytes.
-						len2 += 4 * 2;
+						msglen += 4 * 2;
 						int vcount = mf.sharedMesh.vertexCount;
-						int tricount = (int)mf.sharedMesh.GetIndexCount(0);
-						len2 += (uint)(vcount * 4 * 3);
-						len2 += (uint)(tricount * 4);
+						int indexcount = (int)mf.sharedMesh.GetIndexCount(0);
+						msglen += (uint)(vcount * 4 * 3);
+						msglen += (uint)(indexcount * 4);
 					}
 				}
 
-				byte[] b = new byte[len2];
+				byte[] b = new byte[msglen];
 				byte[] bb = BitConverter.GetBytes(0x13121110);
 				int p = 0;
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
@@ -251,7 +251,7 @@ public class mainscript : MonoBehaviour
 					if (mf)
 					{
 						int vcount = mf.sharedMesh.vertexCount;
-						int tricount = (int)mf.sharedMesh.GetIndexCount(0);
+						int indexcount = (int)mf.sharedMesh.GetIndexCount(0);
 						bb = BitConverter.GetBytes((uint)vcount);
 						Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
@@ -271,9 +271,9 @@ public class mainscript : MonoBehaviour
 							Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 						}
 
-						bb = BitConverter.GetBytes((uint)tricount);
+						bb = BitConverter.GetBytes((uint)indexcount);
 						Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-						for (int j = 0; j < tricount; j++)
+						for (int j = 0; j < indexcount; j++)
 						{
 							bb = BitConverter.GetBytes(trilist[j]);
 							Array.Copy(bb, 0, b, p, 4); p += bb.Length;
@@ -281,9 +281,9 @@ public class mainscript : MonoBehaviour
 					}
 				}
 				UnityEngine.Debug.LogWarning(Environment.TickCount - debugstarttime);
-				bb = BitConverter.GetBytes(len2);
+				bb = BitConverter.GetBytes(msglen);
 				Array.Copy(bb, 0, b, 4, 4);
-				writepipeserver(len2, b);
+				writepipeserver(msglen, b);
 			}
 		}
 
@@ -314,23 +314,23 @@ public class mainscript : MonoBehaviour
 
 
 					readpipeserver(4, 4, b);
-					uint neededlen = BitConverter.ToUInt32(b, 0);
+					uint pointcount = BitConverter.ToUInt32(b, 0);
 					// The header is consumed, so the points are read here even if they have not
 					// all reached the pipe yet; the long cast stops a large count from overflowing.
 					{ 
-						if ((long)neededlen * 4 * 3 > b.Length)
+						if ((long)pointcount * 4 * 3 > b.Length)
 						{
-							b = new byte[neededlen * 4 * 3];
+							b = new byte[pointcount * 4 * 3];
 						}
-						readpipeserver(neededlen* 4 * 3, neededlen * 4 * 3, b);
+						readpipeserver(pointcount* 4 * 3, pointcount * 4 * 3, b);
 						// With more than two points, the list is read as pairs: a position
 						// followed by a direction. Six points become three spline nodes.
-						if (neededlen > 2)
+						if (pointcount > 2)
 						{
 							UnityEngine.Debug.LogWarning("*1*");
 							int k = 0;
 							int cnt = 0;
-							for (k = 0; k < neededlen; k += 2)
+							for (k = 0; k < pointcount; k += 2)
 							{
 								float px = BitConverter.ToSingle(b, (k + 0) * 4 * 3 + 0);
 								float py = BitConverter.ToSingle(b, (k + 0) * 4 * 3 + 4);
@@ -340,7 +340,7 @@ public class mainscript : MonoBehaviour
 								float dz;
 								// An odd last point has no partner, so its own position is used as
 								// its direction.
-								if (k == neededlen - 1)
+								if (k == pointcount - 1)
 								{
 									dx = px;
 									dy = py;
@@ -374,15 +374,15 @@ public class mainscript : MonoBehaviour
 							}
 							// An even count ends on a direction entry. The last entry is added
 							// once more as a node whose position and direction are the same.
-							if ((neededlen & 1) == 0)
+							if ((pointcount & 1) == 0)
 							{
 								//in very rare cases we get an even numer of points and the last one would be missing:
 								//   when the two last points have the same position but different direction.
 								//   we simply add this missing one.
 								UnityEngine.Debug.LogWarning("*3*");
-								float px = BitConverter.ToSingle(b, (((int)neededlen) - 1) * 4 * 3 + 0);
-								float py = BitConverter.ToSingle(b, (((int)neededlen) - 1) * 4 * 3 + 4);
-								float pz = BitConverter.ToSingle(b, (((int)neededlen) - 1) * 4 * 3 + 8);
+								float px = BitConverter.ToSingle(b, (((int)pointcount) - 1) * 4 * 3 + 0);
+								float py = BitConverter.ToSingle(b, (((int)pointcount) - 1) * 4 * 3 + 4);
+								float pz = BitConverter.ToSingle(b, (((int)pointcount) - 1) * 4 * 3 + 8);
 								var v = new SplineMesh.SplineNode(new Vector3(px, py, pz), new Vector3(px, py, pz));
 								spline.AddNode(v);
 								nodes.Add(v);
@@ -392,7 +392,7 @@ public class mainscript : MonoBehaviour
 						{
 							UnityEngine.Debug.LogWarning("*2*");
 							int cnt = 0;
-							for (int k = 0; k < neededlen; k++)
+							for (int k = 0; k < pointcount; k++)
 							{
 								cnt++;
 								float px = BitConverter.ToSingle(b, (k + 0) * 4 * 3 + 0);

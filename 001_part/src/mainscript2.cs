@@ -130,43 +130,43 @@ public class mainscript2 : MonoBehaviour
 				bb = BitConverter.GetBytes(0.1f);
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
-				System.Collections.Generic.List<Vector3> k1 = new System.Collections.Generic.List<Vector3>();
-				k1.Add(new Vector3(1f, 1f, 1f));
-				k1.Add(new Vector3(2f, 1f, 1f));
+				System.Collections.Generic.List<Vector3> testpoints = new System.Collections.Generic.List<Vector3>();
+				testpoints.Add(new Vector3(1f, 1f, 1f));
+				testpoints.Add(new Vector3(2f, 1f, 1f));
 
-				k1.Add(new Vector3(2f, 2f, 1f));
-				k1.Add(new Vector3(2f, 2f, 2f));
+				testpoints.Add(new Vector3(2f, 2f, 1f));
+				testpoints.Add(new Vector3(2f, 2f, 2f));
 
-				k1.Add(new Vector3(2f, 3f, 2f));
-				k1.Add(new Vector3(2f, 3f, 3f));
+				testpoints.Add(new Vector3(2f, 3f, 2f));
+				testpoints.Add(new Vector3(2f, 3f, 3f));
 
-				k1.Add(new Vector3(3f, 3f, 3f));
-				k1.Add(new Vector3(3f, 3f, 4f));
+				testpoints.Add(new Vector3(3f, 3f, 3f));
+				testpoints.Add(new Vector3(3f, 3f, 4f));
 
-				k1.Add(new Vector3(3f, 4f, 4f));
-				k1.Add(new Vector3(4f, 4f, 4f));
+				testpoints.Add(new Vector3(3f, 4f, 4f));
+				testpoints.Add(new Vector3(4f, 4f, 4f));
 
-				k1.Add(new Vector3(4f, 4f, 14f));
-				k1.Add(new Vector3(4f, 24f, 14f));
+				testpoints.Add(new Vector3(4f, 4f, 14f));
+				testpoints.Add(new Vector3(4f, 24f, 14f));
 
-				bb = BitConverter.GetBytes((uint)k1.Count);
+				bb = BitConverter.GetBytes((uint)testpoints.Count);
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 
-				for (int i = 0; i < k1.Count; i++)
+				for (int i = 0; i < testpoints.Count; i++)
 				{
-					bb = BitConverter.GetBytes(k1[i].x);
+					bb = BitConverter.GetBytes(testpoints[i].x);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-					bb = BitConverter.GetBytes(k1[i].y);
+					bb = BitConverter.GetBytes(testpoints[i].y);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-					bb = BitConverter.GetBytes(k1[i].z);
+					bb = BitConverter.GetBytes(testpoints[i].z);
 					Array.Copy(bb, 0, b, p, 4); p += bb.Length;
 				}
 
 				writepipeclient((uint)p, b);
 				starttime = Environment.TickCount;
 			}
-			int lll = leninpipeclient();
-			if (lll >= 4)
+			int avail = leninpipeclient();
+			if (avail >= 4)
 			{
 				byte[] b = new byte[4];
 				readpipeclient(4, 4, b);
@@ -174,8 +174,8 @@ public class mainscript2 : MonoBehaviour
 				if (magic == 0x13121110)
 				{
 					UnityEngine.Debug.LogError(Environment.TickCount - starttime);
-					b = new byte[lll - 4];
-					readpipeclient((uint)lll - 4, (uint)lll - 4, b);
+					b = new byte[avail - 4];
+					readpipeclient((uint)avail - 4, (uint)avail - 4, b);
 					//the mesh for testpurposes
 				}
 			}
@@ -211,7 +211,7 @@ public class mainscript2 : MonoBehaviour
 			if (n > 0)
 			{
 				pleasesendmeshes = 0;
-				uint len2 = 12;
+				uint msglen = 12;
 				int debugstarttime = Environment.TickCount;
 				for (int i = 0; i < shape.ShapeRenderer.shapeMeshCaches.Count; i++)
 				{
@@ -219,21 +219,20 @@ public class mainscript2 : MonoBehaviour
 
 					if (m)
 					{
-						len2 += 4 * 2;
+						msglen += 4 * 2;
 						int vcount = m.vertexCount;
-						int[] fc1 = m.GetTriangles(0);
-						int[] fc2 = m.GetTriangles(1);
-						len2 += (uint)(vcount * 4 * 3);
+						int[] trilist = m.GetTriangles(1);
+						msglen += (uint)(vcount * 4 * 3);
 						// Each index of submesh 1 is written twice, once in its original winding
 						// and once reversed, so the triangles can be seen from both sides.
-						len2 += (uint)(fc2.Length * 4 * 2);
+						msglen += (uint)(trilist.Length * 4 * 2);
 					}
 				}
 
 
 
 
-				byte[] b = new byte[len2];
+				byte[] b = new byte[msglen];
 				byte[] bb = BitConverter.GetBytes(0x13121110);
 				int p = 0;
 				Array.Copy(bb, 0, b, p, 4); p += bb.Length;
@@ -249,9 +248,8 @@ public class mainscript2 : MonoBehaviour
 					{
 						int vcount = m.vertices.Length;
 						
-						int[] fc1 = m.GetTriangles(0);
 						int[] trilist = m.GetTriangles(1);
-						int tricount = trilist.Length;
+						int indexcount = trilist.Length;
 
 						bb = BitConverter.GetBytes((uint)vcount);
 						Array.Copy(bb, 0, b, p, 4); p += bb.Length;
@@ -270,9 +268,9 @@ public class mainscript2 : MonoBehaviour
 
 						// The written count is the index count of submesh 1, but twice that many
 						// indices follow.
-						bb = BitConverter.GetBytes((uint)tricount);
+						bb = BitConverter.GetBytes((uint)indexcount);
 						Array.Copy(bb, 0, b, p, 4); p += bb.Length;
-						for (int j = 0; j < tricount; j+=3)
+						for (int j = 0; j < indexcount; j+=3)
 						{
 							bb = BitConverter.GetBytes(trilist[j]);
 							Array.Copy(bb, 0, b, p, 4); p += bb.Length;
@@ -292,9 +290,9 @@ public class mainscript2 : MonoBehaviour
 					}
 				}
 				UnityEngine.Debug.LogWarning(Environment.TickCount - debugstarttime);
-				bb = BitConverter.GetBytes(len2);
+				bb = BitConverter.GetBytes(msglen);
 				Array.Copy(bb, 0, b, 4, 4);
-				writepipeserver(len2, b);
+				writepipeserver(msglen, b);
 			}
 		}
 
@@ -319,18 +317,18 @@ public class mainscript2 : MonoBehaviour
 					UnityEngine.Debug.LogWarning("width:" + width);
 
 					readpipeserver(4, 4, b);
-					uint neededlen = BitConverter.ToUInt32(b, 0);
+					uint pointcount = BitConverter.ToUInt32(b, 0);
 					// As in mainscript, the points are read even if they have not all reached the
 					// pipe yet.
 					{
-						if ((long)neededlen * 4 * 3 > b.Length)
+						if ((long)pointcount * 4 * 3 > b.Length)
 						{
-							b = new byte[neededlen * 4 * 3];
+							b = new byte[pointcount * 4 * 3];
 						}
-						readpipeserver(neededlen * 4 * 3, neededlen * 4 * 3, b);
+						readpipeserver(pointcount * 4 * 3, pointcount * 4 * 3, b);
 
 						UnityEngine.Debug.LogWarning("*1*");
-						for (int k = 0; k < neededlen; k++)
+						for (int k = 0; k < pointcount; k++)
 						{
 							float px = BitConverter.ToSingle(b, (k + 0) * 4 * 3 + 0);
 							float py = BitConverter.ToSingle(b, (k + 0) * 4 * 3 + 4);

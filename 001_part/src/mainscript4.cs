@@ -68,7 +68,7 @@ public class mainscript4 : MonoBehaviour {
 			try {
 				hwndcaller= System.Convert.ToUInt32(args[1],16);
 
-			} catch (System.Exception ex) {
+			} catch (System.Exception) {
 
 			}
 		}
@@ -92,7 +92,7 @@ public class mainscript4 : MonoBehaviour {
 				#endif
 			}
 		}
-		pool();
+		poll();
 		if ( thisisatest == 1) {
 			if (Input.GetKeyDown (KeyCode.D)) {
 				byte[] data1 = new byte[1024];
@@ -100,7 +100,7 @@ public class mainscript4 : MonoBehaviour {
 				int i = 0;
 				System.Array.Copy (val1, 0, data1, i, 4);
 				i = i + val1.Length;
-				val1 = System.BitConverter.GetBytes ((float)(0.1f));
+				val1 = System.BitConverter.GetBytes (0.1f);
 				System.Array.Copy (val1, 0, data1, i, 4);
 				i = i + val1.Length;
 				List<Vector3> testvectors = new List<Vector3> ();
@@ -121,13 +121,13 @@ public class mainscript4 : MonoBehaviour {
 				i = i + val1.Length;
 
 				for (int k = 0; k < testvectors.Count; k++) {
-					val1 = System.BitConverter.GetBytes ((float)testvectors [k].x);
+					val1 = System.BitConverter.GetBytes (testvectors [k].x);
 					System.Array.Copy (val1, 0, data1, i, 4);
 					i = i + val1.Length;
-					val1 = System.BitConverter.GetBytes ((float)testvectors [k].y);
+					val1 = System.BitConverter.GetBytes (testvectors [k].y);
 					System.Array.Copy (val1, 0, data1, i, 4);
 					i = i + val1.Length;
-					val1 = System.BitConverter.GetBytes ((float)testvectors [k].z);
+					val1 = System.BitConverter.GetBytes (testvectors [k].z);
 					System.Array.Copy (val1, 0, data1, i, 4);
 					i = i + val1.Length;
 				}
@@ -139,8 +139,8 @@ public class mainscript4 : MonoBehaviour {
 			if (avail2 >= 4) {
 				byte[] data = new byte[4];
 				readpipeclient (4, 4, data);
-				Int32 len = BitConverter.ToInt32 (data, 0);
-				if (len == 0x13121110) {
+				Int32 magic = BitConverter.ToInt32 (data, 0);
+				if (magic == 0x13121110) {
 					Debug.LogError(Environment.TickCount-starttime);
 					data = new byte[(avail2 - 4)];
 					readpipeclient ((uint)(avail2 - 4), (uint)(avail2 - 4), data);
@@ -163,7 +163,7 @@ public class mainscript4 : MonoBehaviour {
 	public GameObject obisolver;
 	public Mesh testmesh;
 	GameObject colliders;
-	void pool() {
+	void poll() {
 		if (pleasesendmeshes != 0 && --pleasesendmeshes ==0) {
 			MeshFilter meshfilter;
 			meshfilter = rope.GetComponent<MeshFilter> ();
@@ -214,23 +214,23 @@ public class mainscript4 : MonoBehaviour {
 				i = i + val.Length;
 		     	}
 				Debug.LogWarning(Environment.TickCount-start);
-		     	val = System.BitConverter.GetBytes ((UInt32)len);
+		     	val = System.BitConverter.GetBytes (len);
 				System.Array.Copy (val, 0, data, 4, 4);
-				writepipeserver((uint)len,data);
+				writepipeserver(len,data);
 		     }
 		}
 		int avail=leninpipeserver ();
 		if (avail >= 8) {
 			readpipeserver (4, 4, b);
-			Int32 len = BitConverter.ToInt32 (b, 0);
-			if (len == 0x10111213 && avail >= 8) {
+			Int32 magic = BitConverter.ToInt32 (b, 0);
+			if (magic == 0x10111213 && avail >= 8) {
 				readpipeserver (4, 4, b);
 				float width=BitConverter.ToSingle(b,0);
 		        Debug.LogWarning("width:"+width.ToString());
 				readpipeserver (4, 4, b);
-				UInt32 nbox=BitConverter.ToUInt32(b,0);
-				if(nbox > b.Length/(4*3)) b = new byte[nbox*4*3];
-				if(readpipeserver(nbox*4*3,nbox*4*3,b) == nbox*4*3) {
+				UInt32 pointcount=BitConverter.ToUInt32(b,0);
+				if(pointcount > b.Length/(4*3)) b = new byte[pointcount*4*3];
+				if(readpipeserver(pointcount*4*3,pointcount*4*3,b) == pointcount*4*3) {
 					if (rope) {
 						Destroy(rope.GetComponent<ObiRope>().ropeBlueprint);
 						Destroy(rope);
@@ -245,7 +245,7 @@ public class mainscript4 : MonoBehaviour {
 					ObiPathSmoother smoother = rope.GetComponent <ObiPathSmoother> ();
 					smoother.decimation = 0.464f;
 					smoother.smoothing=3;
-					if (nbox >= 2) {
+					if (pointcount >= 2) {
 					int chainfilter = ObiUtils.MakeFilter (ObiUtils.CollideWithEverything, 0);
 					ObiRopeBlueprint blueprint = ScriptableObject.CreateInstance<ObiRopeBlueprint> ();
 
@@ -253,7 +253,7 @@ public class mainscript4 : MonoBehaviour {
 
 					int k;
 					Vector3 pos = new Vector3 (0, 0, 0), next=new Vector3 (0, 0, 0), dir=new Vector3 (0, 0, 0);
-					for (k = 0; k < nbox-1; k++) {
+					for (k = 0; k < pointcount-1; k++) {
 						float currx=BitConverter.ToSingle(b,k*4*3);
 						float curry=BitConverter.ToSingle(b,k*4*3+4);
 						float currz=BitConverter.ToSingle(b,k*4*3+8);
@@ -287,7 +287,7 @@ public class mainscript4 : MonoBehaviour {
 					}
 
 				}
-			} else if (len == 0x10111214 && avail>=8) {
+			} else if (magic == 0x10111214 && avail>=8) {
 				readpipeserver (4, 4, b);
 				UInt32 nbox = BitConverter.ToUInt32 (b, 0);
 				if(nbox > b.Length/(4*3*2)) b = new byte[nbox*4*3*2];

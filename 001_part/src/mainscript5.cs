@@ -110,7 +110,7 @@ public class mainscript5 : MonoBehaviour
               Application.Quit();
           }
       }
-      pool();
+      poll();
 
       if(thisisatest==1)
       {
@@ -171,30 +171,30 @@ public class mainscript5 : MonoBehaviour
   }
   void FixedUpdate() {
   }
-  public static unsafe int toint32(byte[] numRef, int startIndex)
+  public static unsafe int toint32(byte[] bytes, int startIndex)
   {
-    fixed (byte* numPtr = &numRef[startIndex])
-      return *(int*) numPtr;
+    fixed (byte* ptr = &bytes[startIndex])
+      return *(int*) ptr;
   }
-  public static unsafe uint touint32(byte[] numRef, int startIndex)
+  public static unsafe uint touint32(byte[] bytes, int startIndex)
   {
-    fixed (byte* numPtr = &numRef[startIndex])
-      return *(uint*) numPtr;
+    fixed (byte* ptr = &bytes[startIndex])
+      return *(uint*) ptr;
   }
-  public static unsafe short toint16(byte[] numRef, int startIndex)
+  public static unsafe short toint16(byte[] bytes, int startIndex)
   {
-    fixed (byte* numPtr = &numRef[startIndex])
-      return *(short*) numPtr;
+    fixed (byte* ptr = &bytes[startIndex])
+      return *(short*) ptr;
   }
-  public static unsafe ushort touint16(byte[] numRef, int startIndex)
+  public static unsafe ushort touint16(byte[] bytes, int startIndex)
   {
-    fixed (byte* numPtr = &numRef[startIndex])
-      return *(ushort*) numPtr;
+    fixed (byte* ptr = &bytes[startIndex])
+      return *(ushort*) ptr;
   }
-  public static unsafe float tosingle(byte[] numRef, int startIndex)
+  public static unsafe float tosingle(byte[] bytes, int startIndex)
   {
-    fixed (byte* numPtr = &numRef[startIndex])
-      return *(float*) numPtr;
+    fixed (byte* ptr = &bytes[startIndex])
+      return *(float*) ptr;
   }
 
   int pleasesendmeshes;
@@ -207,7 +207,7 @@ public class mainscript5 : MonoBehaviour
   public GameObject obisolver;
   GameObject colliders;
 
-  void pool() {
+  void poll() {
     int len;
     if(pleasesendmeshes!=0 && System.Environment.TickCount >= pleasesendmeshestime)
     {
@@ -279,23 +279,23 @@ public class mainscript5 : MonoBehaviour
         {
           readpipeserver(4, 4, b);
           uint ncolliders = BitConverter.ToUInt32(b,0);
-          for(uint icolldr=0;icolldr<ncolliders;++icolldr)
+          for(uint icollider=0;icollider<ncolliders;++icollider)
           {
           if( readpipeserver(8, 8, b) == 8)
           {
             uint index = touint32(b, 0);
             uint length = touint32(b, 4);
-            int ijij;
+            int j;
             byte[] points = new byte[length * 4 * 3];
             if (readpipeserver(length * 4 * 3, length * 4 * 3, points) == length * 4 * 3)
             {
               var mesh = new Mesh();
               Vector3[] vertices = new Vector3[length * 3];
-              for (ijij = 0; ijij < length; ijij++)
+              for (j = 0; j < length; j++)
               {
-                vertices[ijij].x = tosingle(points, (ijij * 4 * 3) + 0); ;
-                vertices[ijij].y = tosingle(points, (ijij * 4 * 3) + 4); ;
-                vertices[ijij].z = tosingle(points, (ijij * 4 * 3) + 8); ;
+                vertices[j].x = tosingle(points, (j * 4 * 3) + 0);
+                vertices[j].y = tosingle(points, (j * 4 * 3) + 4);
+                vertices[j].z = tosingle(points, (j * 4 * 3) + 8);
               }
               mesh.vertices = vertices;
 
@@ -309,9 +309,9 @@ public class mainscript5 : MonoBehaviour
                   if (readpipeserver(length2 * 4, length2 * 4, points) == length2 * 4)
                   {
                     int[] pts = new int[length2];
-                    for (int iijj = 0; iijj < length2; iijj++)
+                    for (int k = 0; k < length2; k++)
                     {
-                      pts[iijj] = toint32(points, (iijj * 4) + 0);;
+                      pts[k] = toint32(points, (k * 4) + 0);
                     }
                     mesh.SetTriangles(pts, (int)isub);
                   }
