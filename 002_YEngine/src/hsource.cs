@@ -22,10 +22,10 @@ class hsource{
     public uint userparam;
     double settime;
     double lasttime;
-    public hsource(Circuit sim,double c,double maxp,Ground reserveh, uint userparam){
+    public hsource(Circuit sim,double maxflux,double maxp,Ground reserveh, uint userparam){
         this.userparam=userparam;
-        fluxmax = c;
-        flux = c;
+        fluxmax = maxflux;
+        flux = maxflux;
         pression = maxp;
         maxpression = maxp;
 
@@ -35,8 +35,8 @@ class hsource{
         R.setname("internal resistor for hsource");
         SR = sim.Create<SharpCircuit.Resistor>();
         SR.setname("internal security resistor for hsource");
-        // Squared because getflux takes the square root of R's current, so c = 2 l/s gives 4.
-        S.sourceCurrent=c*c;
+        // Squared because getflux takes the square root of R's current, so maxflux = 2 l/s gives 4.
+        S.sourceCurrent=maxflux*maxflux;
         sim.Connect(S.leadOut,R.leadIn);
         // SR starts open-circuit at RINF and joins the source output to the reserve ground.
         SR.resistance=hcste.RINF;
@@ -78,7 +78,7 @@ class hsource{
         fluxmax = maxflux;
         maxpression = maxp;
     }
-    public double getsetedflux(){
+    public double getsetflux(){
         return S.sourceCurrent;
     }
     public double getflux(){

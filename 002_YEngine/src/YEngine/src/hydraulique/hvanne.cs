@@ -64,7 +64,7 @@ namespace YEngine.src.hydraulique{
                 var L1 = R[i].getpersistentdata();
                 L0 = L0.Concat(L1).ToArray();
             }
-            return (L0);
+            return L0;
         }
         public void setpersistentdata(double[] P){
             stat = (int)P[0];
