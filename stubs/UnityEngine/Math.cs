@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's math types (Vector3, Vector4, Quaternion, Color, Matrix4x4): the
-// members the 001_part scripts and the other stand-ins use.
+// members the vuphelper scripts and the other stand-ins use.
 using System;
 
 namespace UnityEngine

@@ -39,7 +39,7 @@ namespace YEngine.Tests
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
             string config = dir.Parent.Name;
-            return Path.Combine(dir.Parent.Parent.Parent.Parent.Parent.FullName, "002_YEngine", "bin", config, dir.Name);
+            return Path.Combine(dir.Parent.Parent.Parent.Parent.Parent.FullName, "YEngine_E", "bin", config, dir.Name);
         }
 
         public Engine(bool withcaller = true)
