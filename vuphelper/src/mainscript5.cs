@@ -256,11 +256,9 @@ public class mainscript5 : MonoBehaviour
           }
           UnityEngine.Debug.LogWarning(System.Environment.TickCount-start);
 
-          x = BitConverter.GetBytes((UInt32)sendlen);
+          x = BitConverter.GetBytes(sendlen);
           Array.Copy(x, 0, sendmesh, 4, 4);
           writepipeserver(sendlen, sendmesh);
-          
-          var c=rope.GetComponent<ObiRope>();
         }
       }
     }
@@ -413,12 +411,6 @@ public class mainscript5 : MonoBehaviour
       int i;
         for(i=0;i<nverts-1;++i)
         {
-          if(i > 0)
-          {
-          float lx = BitConverter.ToSingle(b,(i-1)*4*3+0);
-          float ly = BitConverter.ToSingle(b,(i-1)*4*3+4);
-          float lz = BitConverter.ToSingle(b,(i-1)*4*3+8);
-          }
           float x = BitConverter.ToSingle(b,i*4*3+0);
           float y = BitConverter.ToSingle(b,i*4*3+4);
           float z = BitConverter.ToSingle(b,i*4*3+8);
