@@ -47,7 +47,7 @@ namespace SharpCircuit
 
         static private Int64 AT;
         [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceCounter(out Int64 lpPerformanceCo);
+        private static extern bool QueryPerformanceCounter(out Int64 lpPerformanceCount);
 
         [DllImport("Kernel32.dll")]
         private static extern bool QueryPerformanceFrequency(out Int64 lpFrequency);
