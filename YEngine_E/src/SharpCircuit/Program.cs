@@ -969,10 +969,10 @@ namespace SharpCircuit
             ref List<Y_ELM> yelms, ref Dictionary<Y_CON, Y_CON2> ycons,
             ref List<Y_RES> yress, bool onlygetconnections)
         {
-            bool restartrearange;
+            bool restartrearrange;
             do
             {
-                restartrearange = false;
+                restartrearrange = false;
 
                 for (int yel = 1; yel < yelms.Count; yel++)
                 {
@@ -1053,7 +1053,7 @@ namespace SharpCircuit
                                 yelms[yel00] = yelm2;
                                 yelms[yel] = yelm0;
 
-                                restartrearange = true;
+                                restartrearrange = true;
                                 break;
                             }
                             if (samexy(yelm0.cons[0], yelm2.cons[1]))
@@ -1074,7 +1074,7 @@ namespace SharpCircuit
                                 yelms[yel00] = yelm2;
                                 yelms[yel] = yelm0;
 
-                                restartrearange = true;
+                                restartrearrange = true;
                                 break;
                             }
                         }
@@ -1102,7 +1102,7 @@ namespace SharpCircuit
                                 yelms[yel01] = yelm2;
                                 yelms[yel] = yelm0;
 
-                                restartrearange = true;
+                                restartrearrange = true;
                                 break;
                             }
                             if (samexy(yelm0.cons[1], yelm2.cons[1]))
@@ -1124,13 +1124,13 @@ namespace SharpCircuit
                                 yelms[yel01] = yelm2;
                                 yelms[yel] = yelm0;
 
-                                restartrearange = true;
+                                restartrearrange = true;
                                 break;
                             }
                         }
                     }
                 }
-            } while (restartrearange);
+            } while (restartrearrange);
         }
 
         private static void postcreation(ref Circuit[] sim,
@@ -1806,13 +1806,13 @@ namespace SharpCircuit
                                                     pushuint(3, ref sendpsz, ref sendpg);
                                                    
                                                     int r = yel;
-                                                    bool replaceinvret = false;
+                                                    bool replaceinverted = false;
                                                     if (yelms[yel].replacedby != -1)
                                                     {
                                                         r = yelms[yel].replacedby;
-                                                        replaceinvret = yelms[yel].replaceinverted;
+                                                        replaceinverted = yelms[yel].replaceinverted;
                                                     }
-                                                    if (replaceinvret)
+                                                    if (replaceinverted)
                                                     {
                                                         if (zsimsetup.wireisresistor_e)
                                                         {
@@ -2484,7 +2484,7 @@ namespace SharpCircuit
                                                 break;
 
                                             case (UInt32)yelmt.y_flipflop:
-                                                int _2ncons = 0;
+                                                int flipflopcons = 0;
                                                 switch ((int)params5[0])
                                                 {
                                                     default: break;
@@ -2492,20 +2492,20 @@ namespace SharpCircuit
                                                     case 0:
                                                     case 2:
                                                     case 3:
-                                                        _2ncons = 4;
+                                                        flipflopcons = 4;
                                                         break;
 
                                                     case 1:
                                                     case 4:
-                                                        _2ncons = 5;
+                                                        flipflopcons = 5;
                                                         break;
 
                                                     case 5:
-                                                        _2ncons = 3;
+                                                        flipflopcons = 3;
                                                         break;
                                                 }
 
-                                                if (nbrcons5 == _2ncons)
+                                                if (nbrcons5 == flipflopcons)
                                                 {
                                                     if (params5len != 1)
                                                     {
