@@ -3,7 +3,7 @@ using Obi;
 
 	
 	/**
-	 * This script makes its object follow the center of com of an actor.
+	 * This script makes its object follow the center of mass of an actor.
 	 */
 	public class ActorCOMTransform : MonoBehaviour
 	{
